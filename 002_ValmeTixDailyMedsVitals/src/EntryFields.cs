@@ -129,6 +129,14 @@ namespace ValmeTix.DailyMedsVitals {
         }
         public string Value(string key) { Control c; return Inputs.TryGetValue(key,out c)?c.Text.Trim():""; }
         /// <summary>
+        /// Each key whose input exists and is blank, paired with the caption shown above it.
+        /// </summary>
+        public IEnumerable<KeyValuePair<string, string>> BlankRequired(IEnumerable<string> keys) { return keys.Where(key => Inputs.ContainsKey(key) && Value(key) == "").Select(key => new KeyValuePair<string, string>(key, Inputs[key].Parent.Controls.OfType<Label>().Select(l => l.Text).DefaultIfEmpty(key).First())).ToList(); }
+        /// <summary>
+        /// Keys without an input (Fax on an ICE card, for example) are left out.
+        /// </summary>
+        public Dictionary<string, string> Values(IEnumerable<string> keys) { return keys.Where(Inputs.ContainsKey).ToDictionary(key => key, Value); }
+        /// <summary>
         /// Bounds are inclusive. An optional blank field gives "", and a valid one comes back in
         /// invariant-culture form whatever the user's locale.
         /// </summary>
