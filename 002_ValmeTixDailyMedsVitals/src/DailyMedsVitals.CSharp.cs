@@ -31,8 +31,41 @@ namespace ValmeTix.DailyMedsVitals
         }
     }
 
+    // Black menus with a dark gold highlight, drawn by GoldMenuRenderer.
+    internal sealed class GoldMenuColors : ProfessionalColorTable
+    {
+        private static readonly Color Background = Color.Black, Highlight = Color.FromArgb(64, 52, 18), Border = Color.FromArgb(255, 205, 74);
+        public override Color ToolStripDropDownBackground { get { return Background; } }
+        public override Color ImageMarginGradientBegin { get { return Background; } }
+        public override Color ImageMarginGradientMiddle { get { return Background; } }
+        public override Color ImageMarginGradientEnd { get { return Background; } }
+        public override Color MenuBorder { get { return Border; } }
+        public override Color MenuItemBorder { get { return Border; } }
+        public override Color MenuItemSelected { get { return Highlight; } }
+        public override Color MenuItemSelectedGradientBegin { get { return Highlight; } }
+        public override Color MenuItemSelectedGradientEnd { get { return Highlight; } }
+        public override Color MenuItemPressedGradientBegin { get { return Highlight; } }
+        public override Color MenuItemPressedGradientEnd { get { return Highlight; } }
+        public override Color SeparatorDark { get { return Border; } }
+    }
+
+    internal sealed class GoldContextMenuStrip : ContextMenuStrip
+    {
+        public GoldContextMenuStrip()
+        {
+            Renderer = new GoldMenuRenderer();
+            BackColor = Color.Black;
+            ForeColor = Color.FromArgb(255, 205, 74);
+        }
+    }
+
     internal static class AppDialog
     {
+        public static void ShowError(IWin32Window owner, Exception exception)
+        {
+            Show(owner, exception.Message, "Daily Meds & Vitals", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+
         public static DialogResult Show(string text, string title = "Daily Meds & Vitals")
         {
             // Form.ActiveForm can be null, and then the dialog is sized to the primary screen.

@@ -65,7 +65,7 @@ public Dictionary<string,object> BackupQuote(bool aligned){var state=LemonLicens
 /// </summary>
 public string CheckoutUrl(string quoteToken){Uri url;if(!Uri.TryCreate(Store.Text(CheckoutRequest(new{action="checkout",quoteToken}),"url"),UriKind.Absolute,out url)||url.Scheme!="https"||(!url.Host.Equals("lemonsqueezy.com",StringComparison.OrdinalIgnoreCase)&&!url.Host.EndsWith(".lemonsqueezy.com",StringComparison.OrdinalIgnoreCase)))throw new InvalidDataException("Invalid checkout destination.");return url.AbsoluteUri;}
 public Dictionary<string,object> Status(){return Parse(Encoding.UTF8.GetString(Request("status",HttpMethod.Get)));}
-public Dictionary<string,object>[] List(){return Store.ArrayOf(Parse(Encoding.UTF8.GetString(Request("backups",HttpMethod.Get))))["items"].Cast<Dictionary<string,object>>().ToArray();}
+public Dictionary<string,object>[] List(){return Store.ArrayOf(Parse(Encoding.UTF8.GetString(Request("backups",HttpMethod.Get)))["items"]).Cast<Dictionary<string,object>>().ToArray();}
 /// <summary>
 /// A saved code is returned only with a complete session for the configured endpoint.
 /// </summary>
