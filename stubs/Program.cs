@@ -167,7 +167,7 @@ async Task<IResult> Backup(string path, HttpRequest request)
             if ((string)body["term"] != "year") return Results.Text("Choose a yearly or aligned term.", statusCode: 400);
             var start = (account.PaidThrough is DateTime paid && paid > DateTime.UtcNow ? paid : DateTime.UtcNow);
             var quote = Token(); account.Quotes[quote] = start;
-            return Results.Json(new { startAt = start.ToString("o"), endAt = start.AddYears(1).ToString("o"), priceCents = 2400, quoteToken = quote });
+            return Results.Json(new { startAt = start.ToString("o"), endAt = start.AddYears(1).ToString("o"), priceCents = 600, quoteToken = quote });
         }
         if (action == "checkout")
             return account.Quotes.ContainsKey((string)body["quoteToken"] ?? "") ? Results.Json(new { url = "https://store.lemonsqueezy.com/checkout/stand-in-never-pays?quote=" + body["quoteToken"] }) : Results.Text("This quote has expired. Review the price again.", statusCode: 409);

@@ -1,2 +1,2 @@
 using System;using System.Collections.Generic;using System.IO;using System.Linq;using System.Net.Http;using System.Security.Cryptography;using System.Threading.Tasks; using System.Windows.Forms;using System.Drawing;
-namespace ValmeTix.DailyMedsVitals { internal enum LicenseAccessState { Trial, Active, OfflineGrace, TrialEnded, LicenseExpired, VerificationRequired, ClockWarning } public enum RecoveryDialogMode { Setup, Enter, ShowSaved } }
+namespace ValmeTix.DailyMedsVitals { internal enum LicenseAccessState { Trial, Active, OfflineGrace, TrialEnded, LicenseExpired, VerificationRequired, ClockWarning } public enum RecoveryDialogMode { Setup, Enter, ShowSaved, CreateSave = Setup, ExistingEnter = Enter } }
