@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
+using System.Windows.Forms.DataVisualization.Charting;
 
 namespace ValmeTix.DailyMedsVitals {
     internal sealed class EntryFields {
@@ -164,6 +165,46 @@ namespace ValmeTix.DailyMedsVitals {
             // counts as forward.
             if(current<0)current=direction>=0?0:chronologicalIds.Count-1;else current=Math.Max(0,Math.Min(chronologicalIds.Count-1,current+(direction>=0?1:-1)));
             SelectedRaw=chronologicalIds[current];return SelectedRaw;
+        }
+        public Record Selected { get; private set; }
+        /// <summary>
+        /// Null clears the selection.
+        /// </summary>
+        public void Select(Record record){ Selected=record; SelectedRaw=record==null?null:record.Raw; }
+        /// <summary>
+        /// Recognized rows from StartDate(today) on, oldest first.
+        /// </summary>
+        public IEnumerable<Record> Rows(IEnumerable<Record> rows){ DateTime start=StartDate(DateTime.Today); return rows.Where(r=>r.Recognized&&r.Moment>=start).OrderBy(r=>r.Moment).ToList(); }
+        /// <summary>
+        /// A selection that falls outside the new range is dropped.
+        /// </summary>
+        public void Choose(string choice, IEnumerable<Record> rows, DateTime now){ SelectRange(choice); if(Selected!=null&&(Selected.Moment<StartDate(now)||!rows.Any(r=>r.Raw==Selected.Raw)))Select(null); }
+        /// <summary>
+        /// The point drawn nearest to the clicked x pixel; empty points are skipped.
+        /// </summary>
+        public DataPoint HitPoint(int x, IList<DataPoint> points, Func<double,double> xToPixel, Func<double,double> yToPixel){
+            return points.Where(p=>!p.IsEmpty&&p.YValues.Length>0&&!double.IsNaN(yToPixel(p.YValues[0]))).OrderBy(p=>Math.Abs(xToPixel(p.XValue)-x)).FirstOrDefault();
+        }
+        /// <summary>
+        /// A drawn point carries its record's Raw in Tag; an axis point without one is matched by
+        /// its moment.
+        /// </summary>
+        public Record RecordAt(IList<Record> rows, DataPoint point){
+            if(point==null)return null;
+            string raw=point.Tag as string;
+            return raw!=null?rows.FirstOrDefault(r=>r.Raw==raw):rows.OrderBy(r=>Math.Abs(r.Moment.ToOADate()-point.XValue)).FirstOrDefault();
+        }
+        /// <summary>
+        /// Left and Right move one row, Down and Up a page back or forward; the ends hold.
+        /// </summary>
+        public Record Navigate(string keyName, IList<Record> rows, int page){
+            var ids=rows.Select(r=>r.Raw).ToList();
+            int step=keyName=="Left"?-1:keyName=="Right"?1:keyName=="Down"?-Math.Max(1,page):keyName=="Up"?Math.Max(1,page):0;
+            string previous=SelectedRaw;
+            if(step==0||Step(ids,step)==null)return null;
+            int current=ids.IndexOf(previous);
+            if(current>=0)SelectedRaw=ids[Math.Max(0,Math.Min(ids.Count-1,current+step))];
+            return rows[ids.IndexOf(SelectedRaw)];
         }
     }
     sealed class GraphWindow : Form {
