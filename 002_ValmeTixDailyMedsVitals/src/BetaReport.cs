@@ -7,6 +7,16 @@ using System.Text;
 
 namespace ValmeTix.DailyMedsVitals
 {
+    /// <summary>The profile this installation's settings were started with.</summary>
+    internal static class BetaProfile
+    {
+        /// <summary>Stamps a new (or older) settings object once, before it is first written.</summary>
+        public static void Initialize(Dictionary<string, object> settings)
+        {
+            if (!settings.ContainsKey("profileCreatedUtc")) settings["profileCreatedUtc"] = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
+        }
+    }
+
     /// <summary>Formatting and packaging for the beta issue report.</summary>
     internal static class BetaReport
     {

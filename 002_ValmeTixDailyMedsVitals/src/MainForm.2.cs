@@ -144,7 +144,7 @@ namespace ValmeTix.DailyMedsVitals
                     // Remove photo deletes the key rather than blanking it, so ContainsKey means a
                     // photo is present.
                     if (!card.Data.ContainsKey("Photo")) { throw new Exception("Choose a photo before rotating it."); }
-                    RotatePhoto(card, 270, 2520, new[] { photoLabel, preview }); updatePhoto();
+                    RotatePhoto(card, 270, 2520, new Control[] { photoLabel, preview }); updatePhoto();
                 });
             }));
             photoButtons.Controls.Add(Button("Rotate Right", delegate
@@ -152,7 +152,7 @@ namespace ValmeTix.DailyMedsVitals
                 Run(delegate
                 {
                     if (!card.Data.ContainsKey("Photo")) { throw new Exception("Choose a photo before rotating it."); }
-                    RotatePhoto(card, 90, 2520, new[] { photoLabel, preview }); updatePhoto();
+                    RotatePhoto(card, 90, 2520, new Control[] { photoLabel, preview }); updatePhoto();
                 });
             }));
             updatePhoto();

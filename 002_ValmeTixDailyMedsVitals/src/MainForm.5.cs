@@ -437,7 +437,7 @@ namespace ValmeTix.DailyMedsVitals
             AddInjectionToday(lines, missing, ref incomplete);
             // This takes the last exercise record in list order.
             var exercise = rows.LastOrDefault(r => r.Type == "Exercise");
-            if (TrackerEnabled("Exercise")) lines.Add("EXERCISE WALK: " + (exercise == null ? "NOT RECORDED" : exercise.Get("Status") + (exercise.Get("Distance") != "" ? " - " + exercise.Get("Distance") + " mi" : "")));
+            if (TrackerEnabled("Exercise")) lines.Add("EXERCISE WALK: " + (exercise == null ? "NOT RECORDED" : exercise.Get("Status") + (exercise.Number("Distance").HasValue ? " - " + UnitConversions.Format(exercise.Number("Distance").Value) + " mi" : "")));
             lines.Add("");
             if (TrackerEnabled("Exercise") && exercise == null) { incomplete = true; missing.Add("Exercise Walk"); }
             // Counts keep the order of Record.SelfCare, and types with no records today are left

@@ -92,7 +92,7 @@ internal sealed partial class MainForm:Form{
   split.Panel1.Controls.Add(childChart);var childGrid=Grid();split.Panel2.Controls.Add(childGrid);
   var childControls=new FlowLayoutPanel{Dock=DockStyle.Top,Height=Math.Max(52,Font.Height+30),WrapContents=false,AutoScroll=true};child.Controls.Add(childControls);childControls.Controls.Add(EnvironmentalCredit());childControls.Controls.Add(new Label{Text="Date range:",AutoSize=true,Margin=new Padding(8,14,6,0)});var childButtons=new Dictionary<string,Button>();
   var childRangeStatus=new Label{AutoSize=true,Margin=new Padding(12,14,4,0),MinimumSize=new Size(220,24),AccessibleName="Current enlarged graph range"};childControls.Controls.Add(childRangeStatus);
-  var graphState=new GraphInteractionState(range.Text);var childRows=new List<Record>();int rangeClickCount=0;bool refreshingGraph=false;var markGraphSelection=new Action(()=>{childChart.ChartAreas[0].AxisX.StripLines.Clear();if(graphState.Selected==null||chart.Series.Count==0)return;childChart.ChartAreas[0].AxisX.StripLines.Add(new StripLine{IntervalOffset=graphState.Selected.Moment.ToOADate(),StripWidth=0,BorderColor=Color.White,BorderWidth=3,Text="Selected"});childChart.Invalidate();});
+  var graphState=new GraphInteractionState(range.Text);var childRows=new List<Record>();int rangeClickCount=0;bool refreshingGraph=false;var markGraphSelection=new Action(()=>{childChart.ChartAreas[0].AxisX.StripLines.Clear();if(graphState.Selected==null||childChart.Series.Count==0)return;childChart.ChartAreas[0].AxisX.StripLines.Add(new StripLine{IntervalOffset=graphState.Selected.Moment.ToOADate(),StripWidth=0,BorderColor=Color.White,BorderWidth=3,Text="Selected"});childChart.Invalidate();});
   // childRows is reassigned here, so hit-testing and arrow navigation use exactly the rows just
   // drawn. The table lists the same rows newest first.
   var redraw=new Action(()=>{var rows=VisibleRecords();childRangeStatus.Text="Date range: "+graphState.Range;foreach(var pair in childButtons)pair.Value.BackColor=pair.Key==graphState.Range?Color.Goldenrod:pair.Key=="Custom"?Color.SeaGreen:SystemColors.Control;var chronological=graphState.Rows(rows).OrderByDescending(r=>r.Moment);childGrid.DataSource=chronological.Select(r=>new{Date=r.Moment.ToString("yyyy-MM-dd"),Time=r.Moment.ToString("hh:mm tt"),Type=r.Kind,Recognized=r.Recognized,Details=Describe(r),Readings=RecordPresentation.Readings(r,MetricUnits),Tag=r}).ToList();DrawChart(childChart,childRows=graphState.Rows(rows).ToList(),Metrics());});
@@ -105,7 +105,7 @@ internal sealed partial class MainForm:Form{
    // to a record.
    if(points==null||points.Count==0)points=childChart.Series.Cast<Series>().SelectMany(s=>s.Points).ToList();DataPoint p=graphState.HitPoint(e.X,points,t=>childChart.ChartAreas[0].AxisX.ValueToPixelPosition(t),t=>childChart.ChartAreas[0].AxisY.ValueToPixelPosition(t));return graphState.RecordAt(childRows,p);};
   childChart.MouseClick+=(se,e)=>{try{if(e.Button!=MouseButtons.Left)return;var r=hitRecord(e);if(r!=null){graphState.Select(r);markGraphSelection();selectRaw(r.Raw);}}catch(Exception ex){AppDialog.ShowError(this,ex);}};
-  childChart.MouseDoubleClick+=(se,e)=>{try{if(e.Button!=MouseButtons.Left)return;var r=hitRecord(e);if(r!=null){graphState.Select(r);markGraphSelection();refreshingGraph=true;Run(()=>chart.Invalidate());refreshingGraph=false;selectRaw(r.Raw);}}catch(Exception ex){AppDialog.ShowError(this,ex);}};
+  childChart.MouseDoubleClick+=(se,e)=>{try{if(e.Button!=MouseButtons.Left)return;var r=hitRecord(e);if(r!=null){graphState.Select(r);markGraphSelection();refreshingGraph=true;Run(()=>childChart.Invalidate());refreshingGraph=false;selectRaw(r.Raw);}}catch(Exception ex){AppDialog.ShowError(this,ex);}};
   Action<Keys> navigateGraph=code=>{var next=graphState.Navigate(code.ToString(),childRows,5);if(next==null)return;graphState.Select(next);markGraphSelection();selectRaw(next.Raw);};
   childChart.NavigateGraph=navigateGraph;child.NavigateGraph=navigateGraph;child.GraphHasFocus=()=>childChart.Focused;
   childGrid.SelectionChanged+=(se,ev)=>{try{if(refreshingGraph||childGrid.CurrentRow==null)return;var r=childGrid.CurrentRow.Cells["Tag"].Value as Record;graphState.Select(r);markGraphSelection();}catch{}};
@@ -113,8 +113,10 @@ internal sealed partial class MainForm:Form{
   childChart.KeyDown+=(se,ev)=>{if(ev.KeyCode==Keys.Left||ev.KeyCode==Keys.Right||ev.KeyCode==Keys.Up||ev.KeyCode==Keys.Down){ev.SuppressKeyPress=ev.Handled=true;navigateGraph(ev.KeyCode);}};
   childGrid.CellDoubleClick+=(se,ev)=>{try{if(ev.RowIndex<0)return;var r=childGrid.Rows[ev.RowIndex].Cells["Tag"].Value as Record;if(r!=null){graphState.Select(r);markGraphSelection();configureEntry(r,true);}}catch(Exception ex){AppDialog.ShowError(this,ex);}};
   childGrid.KeyDown+=(se,ev)=>{if(ev.Control&&ev.KeyCode==Keys.Enter){var r=childGrid.CurrentRow==null?null:childGrid.CurrentRow.Cells["Tag"].Value as Record;if(r!=null){configureEntry(r,true);ev.Handled=true;}}};
-  // Failures while saving are ignored, so the window can always close.
-  child.FormClosing+=(se,ev)=>{try{store.Write("settings.json",settings);}catch{}};
+  // Failures while saving are ignored, so the window can always close. The window's bounds,
+  // split and range are kept for the next time it opens.
+  var graph=new bw{wz=this,f=child,grid=childGrid,graphState=graphState,redraw=redraw};
+  child.FormClosing+=(se,ev)=>{try{settings["largeGraphSplit"]=split.SplitterDistance;graph.OnWindowClosing(se,ev);}catch{}};
   // ShowDialog does not dispose the form, so it is disposed explicitly afterwards.
   ThemeControl(child);redraw();child.ShowDialog(this);child.Dispose();}
  /// <summary>
