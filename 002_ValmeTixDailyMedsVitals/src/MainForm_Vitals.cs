@@ -72,6 +72,7 @@ namespace ValmeTix.DailyMedsVitals {
             footer.Controls.Add(Button("Clear", ClearVitals));
             period.SelectedIndexChanged += delegate { PopulateChecklist(); };
             vitalsDate.ValueChanged += delegate { UpdateTrackerVisibility(); };
+            period.SelectedIndex = DisplayTime.DefaultPeriod(DateTime.Now);
         }
 
         /// <summary>
