@@ -1,0 +1,281 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using ValmeTix.DailyMedsVitals;
+using Xunit;
+
+namespace DailyMedsVitals.Tests
+{
+    /// <summary>
+    /// Opens the real main window over a data folder of its own (XDG_DATA_HOME), and drives it as a
+    /// user does: its buttons, its fields and the dialogs they open.
+    /// </summary>
+    internal sealed class Window : IDisposable
+    {
+        readonly string previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        public readonly TempFolder Folder = new TempFolder();
+        public MainForm Form;
+        public Store Store { get { return new Store(Path.Combine(Folder.Path, "ValmeTixDailyMedsVitalsRetail")); } }
+
+        public Window(Action<Store> seed = null)
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder.Path);
+            if (seed != null) seed(Store);
+            Form = new MainForm();
+            Form.Show();
+            Application.DoEvents();
+        }
+        public T Get<T>(string field) { return (T)typeof(MainForm).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Form); }
+        public object Call(string method, params object[] args) { return typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Form, args); }
+        public Dictionary<string, object> Settings { get { return (Dictionary<string, object>)Store.Read("settings.json", null); } }
+
+        public static IEnumerable<Control> All(Control root) { return root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c))); }
+        /// <summary>Shows the tab first, as a user must: a hidden button does not click.</summary>
+        public static void Click(Control root, string text)
+        {
+            var page = root as TabPage; if (page != null) { ((TabControl)page.Parent).SelectedTab = page; Application.DoEvents(); }
+            All(root).OfType<Button>().First(b => b.Text == text && b.Enabled).PerformClick();
+        }
+        /// <summary>The input that an EntryFields caption (or a label beside it) names.</summary>
+        public static Control Input(Control root, string caption)
+        {
+            var label = All(root).OfType<Label>().First(l => l.Text == caption);
+            return label.Parent.Controls.Cast<Control>().SkipWhile(c => c != label).Skip(1).First(c => !(c is Label));
+        }
+        /// <summary>Runs act on the next modal dialog once it shows (ShowDialog runs its own message loop).</summary>
+        public static void OnDialog(Action<Form> act)
+        {
+            var shown = Application.OpenForms.Cast<Form>().ToList();
+            var timer = new Timer { Interval = 100 };
+            timer.Tick += delegate
+            {
+                var dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && !shown.Contains(f) && f.Visible);
+                if (dialog == null) return;
+                timer.Stop(); timer.Dispose();
+                act(dialog);
+            };
+            timer.Start();
+        }
+        /// <summary>Types a path into Mono's file dialog and accepts it.</summary>
+        public static void ChooseFile(Form dialog, string path)
+        {
+            All(dialog).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+            All(dialog).OfType<Button>().First(b => b.Text == "Save" || b.Text == "Open").PerformClick();
+        }
+        public static string Text(Form dialog) { return string.Join("\n", All(dialog).OfType<TextBoxBase>().Select(t => t.Text)); }
+        public static void Until(Func<bool> done, int seconds = 30)
+        {
+            var end = DateTime.Now.AddSeconds(seconds);
+            while (!done()) { if (DateTime.Now > end) throw new TimeoutException("The window did not finish in time."); Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+        }
+        public void Dispose()
+        {
+            if (!Form.IsDisposed) { Form.Close(); Form.Dispose(); }
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
+            Folder.Dispose();
+        }
+    }
+
+    [Collection("stand-ins")]
+    public class WindowTests
+    {
+        const string Today = "/MedsScheduled:/MedsTaken:/MedsSkipped:";
+
+        [Fact]
+        public void StartRecoversTheJournalShowsSevenTabsAndKeepsTheWindowBounds()
+        {
+            using (var w = new Window(store => { store.SaveRecord(StoreTests.Vitals); store.Write("history.json", new string[0]); }))
+            {
+                Assert.Equal(new[] { "Enter Vitals", "Today", "Single Entry / PRN", "Medications", "History", "Contacts", "Settings" }.Select(t => t.Substring(0, 5)), w.Get<TabControl>("tabs").TabPages.Cast<TabPage>().Select(p => p.Text.Substring(0, 5)));
+                Assert.Equal(new[] { StoreTests.Vitals }, w.Store.History());
+                w.Form.Close();
+                Assert.Equal(w.Form.Width.ToString(), Store.Text(w.Settings, "windowWidth"));
+            }
+        }
+
+        [Fact]
+        public void EnterVitalsSavesReadingsAndTheChecklistThenTodayShowsThem()
+        {
+            using (var w = new Window(store => store.Write("medications.json", new[] { new Dictionary<string, object> { { "Id", "m1" }, { "Name", "Lisinopril" }, { "Classification", "Morning and Evening" }, { "Frequency", "Once daily" } } })))
+            {
+                var left = w.Get<EntryFields>("vitalLeft");
+                left.Inputs["Systolic"].Text = "128"; left.Inputs["Diastolic"].Text = "82"; left.Inputs["Pulse"].Text = "71";
+                w.Get<ComboBox>("period").SelectedItem = "Evening";
+                var checklist = w.Get<DataGridView>("checklist");
+                Assert.Equal("Lisinopril", ((Medication)checklist.Rows.Cast<DataGridViewRow>().Single().Tag).Get("Name"));
+                Window.OnDialog(d => Window.Click(d, "Yes"));
+                Window.Click(w.Get<TabPage>("vitalsTab"), "Skip all (note required)");
+                w.Get<EntryFields>("vitalRight").Inputs["Notes"].Text = "Ran out";
+                Window.Click(w.Get<TabPage>("vitalsTab"), "Save Vitals");
+                string saved = w.Store.History().Single();
+                Assert.Contains("/222/128.82.71/", saved);
+                Assert.Contains("/MedsSkipped:Lisinopril%3A%20Skipped%20all", saved);
+                w.Call("RefreshToday");
+                Assert.Contains("EVENING: RECORDED at", w.Get<TextBox>("todayText").Text);
+            }
+        }
+
+        [Fact]
+        public void SingleEntryKeepsPrnTimingAndSavesTheDose()
+        {
+            using (var w = new Window(store => store.Write("medications.json", new[] { new Dictionary<string, object> { { "Id", "t1" }, { "Name", "Tylenol" }, { "Classification", "PRN" }, { "Frequency", "As needed (PRN)" }, { "Dose", "500 mg" }, { "PrnMinIntervalHours", "4" } } })))
+            {
+                w.Call("SelectSingleType", "PRN");
+                var single = w.Get<EntryFields>("single");
+                Assert.Equal("Tylenol", ((Medication)w.Get<ComboBox>("prn").SelectedItem).Get("Name"));
+                single.Inputs["Reason"].Text = "Headache";
+                Window.Click(w.Get<TabPage>("singleTab"), "Save Individual Entry");
+                var saved = ValmeTix.DailyMedsVitals.Record.Parse(w.Store.History().Single());
+                Assert.Equal("PRN", saved.Type);
+                Assert.Equal("500 mg", saved.Get("Dose"));
+                w.Call("UpdatePrnTimingDisplay");
+                Assert.Contains("Medication schedule: WAIT until", w.Get<Label>("prnTimingLabel").Text);
+            }
+        }
+    
+        static Dictionary<string, object> Clinician(string id) { return new Dictionary<string, object> { { "Id", id }, { "Role", "Clinician" }, { "Name", "Dr. Ana Lee" }, { "Practice", "Valley Clinic" } }; }
+
+        [Fact]
+        public void MedicationIsAddedWithItsPrescriberAndReordered()
+        {
+            using (var w = new Window(store => { store.Write("settings.json", new Dictionary<string, object> { { "contacts", new[] { Clinician("c1") } } }); store.Write("medications.json", new[] { new Dictionary<string, object> { { "Id", "m0" }, { "Name", "Aspirin" } } }); }))
+            {
+                Window.OnDialog(d =>
+                {
+                    Window.Input(d, "Medication name").Text = "Zinc";
+                    Window.Input(d, "Timing group").Text = "Morning";
+                    ((ComboBox)Window.Input(d, "Prescribing doctor (choose a contact or enter a name)")).SelectedIndex = 0;
+                    Window.Click(d, "Save medication");
+                });
+                Window.Click(w.Get<TabPage>("medsTab"), "Add medication");
+                var zinc = w.Store.Objects("medications.json").Single(m => Store.Text(m, "Name") == "Zinc");
+                Assert.Equal("c1", Store.Text(zinc, "PrescriberContactId"));
+                var grid = w.Get<DataGridView>("medGrid");
+                grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(r => ((Medication)r.Tag).Get("Name") == "Zinc").Cells[1];
+                Window.Click(w.Get<TabPage>("medsTab"), "Move Up");
+                Assert.Equal("Zinc", w.Get<List<Medication>>("meds")[0].Get("Name"));
+            }
+        }
+
+        [Fact]
+        public void HistoryCorrectsAndVoidsAnEntryWithAnAuditTrail()
+        {
+            using (var w = new Window(store => store.SaveRecord(DateTime.Now.AddHours(-1).ToString("yyyy-MM-dd/HHmm") + "/111/120.80.70//////" + Today)))
+            {
+                var grid = w.Get<DataGridView>("historyGrid");
+                var page = w.Get<TabPage>("historyTab");
+                grid.CurrentCell = grid.Rows[0].Cells[0];
+                Window.OnDialog(d =>
+                {
+                    Window.Input(d, "Diastolic (mmHg)").Text = "85";
+                    Window.Input(d, "Reason for correction (required)").Text = "typo";
+                    Window.OnDialog(review => Window.Click(review, "Yes — save change"));
+                    Window.Click(d, "Review and save");
+                });
+                Window.Click(page, "Edit");
+                Assert.Contains("/120.85.70/", w.Store.History().Single());
+                grid.CurrentCell = grid.Rows[0].Cells[0];
+                Window.OnDialog(d =>
+                {
+                    Window.Input(d, "Reason for deleting record (required)").Text = "duplicate";
+                    Window.OnDialog(review => Window.Click(review, "Yes — save change"));
+                    Window.Click(d, "Delete Record");
+                });
+                Window.Click(page, "Delete Record");
+                Assert.Empty(w.Store.History());
+                int rows = 0;
+                Window.OnDialog(d => { rows = Window.All(d).OfType<DataGridView>().Single().Rows.Count; Window.Click(d, "Close"); });
+                Window.Click(page, "Audit trail");
+                Assert.Equal(2, rows);
+            }
+        }
+
+        [Fact]
+        public void EnlargedGraphNavigatesAndKeepsItsPlaceAndRange()
+        {
+            using (var w = new Window(store => { foreach (int day in new[] { 1, 2, 3, 20 }) store.SaveRecord(DateTime.Today.AddDays(-day).ToString("yyyy-MM-dd") + "/INDIV/0800/Pulse/" + (60 + day)); }))
+            {
+                w.Get<ComboBox>("metric").SelectedItem = "Pulse";
+                int shown = -1;
+                Window.OnDialog(d =>
+                {
+                    Window.Click(d, "7 days");
+                    shown = Window.All(d).OfType<DataGridView>().Single().Rows.Count;
+                    ((GraphWindow)d).NavigateGraph(Keys.Left);
+                    d.Close();
+                });
+                Window.Click(w.Get<TabPage>("historyTab"), "Enlarge graph");
+                Assert.Equal(3, shown);
+                Assert.Equal("7 days", w.Get<ComboBox>("range").Text);
+                Assert.NotEqual("", Store.Text(w.Settings, "largeGraphW"));
+            }
+        }
+
+        [Fact]
+        public void ContactIsAddedWithAFormattedPhoneAndALinkedOneIsNotRemoved()
+        {
+            using (var w = new Window(store => store.Write("medications.json", new[] { new Dictionary<string, object> { { "Id", "m1" }, { "Name", "Zinc" }, { "PrescriberContactId", "c1" } } })))
+            {
+                var page = w.Get<TabPage>("contactsTab");
+                Window.OnDialog(d =>
+                {
+                    Window.Input(d, "Name").Text = "Dr. Ana Lee";
+                    Window.Input(d, "Business phone").Text = "217 555 0142";
+                    Window.Input(d, "Practice / clinic").Text = "Valley Clinic";
+                    Window.Click(d, "Save contact");
+                });
+                Window.Click(page, "Add clinician");
+                var card = ContactBook.Read(w.Settings).Single();
+                Assert.Equal("(217) 555-0142", card.Get("Phone"));
+                var settings = w.Settings; card.Data["Id"] = "c1"; settings["contacts"] = new[] { card.Data }; w.Store.Write("settings.json", settings);
+                typeof(MainForm).GetField("settings", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(w.Form, settings);
+                w.Call("RefreshContactsTab");
+                var grid = Window.All(page).OfType<DataGridView>().Single(); grid.CurrentCell = grid.Rows[0].Cells[0];
+                string refused = null;
+                Window.OnDialog(d => { refused = Window.Text(d); Window.Click(d, "OK"); });
+                Window.Click(page, "Remove selected");
+                Assert.Contains("linked to a medication or trigger", refused);
+                Assert.Single(ContactBook.Read(w.Settings));
+            }
+        }
+
+        [Fact]
+        public void ClinicianTriggerAlertsAfterAMatchingEntry()
+        {
+            var trigger = new Dictionary<string, object> { { "Id", "t1" }, { "Name", "High blood pressure" }, { "Field", "Systolic" }, { "Operator", ">=" }, { "Threshold", 160 }, { "Instructions", "Call the clinic" }, { "Enabled", true } };
+            using (var w = new Window(store => store.Write("settings.json", new Dictionary<string, object> { { "clinicianTriggers", new[] { trigger } } })))
+            {
+                var left = w.Get<EntryFields>("vitalLeft");
+                left.Inputs["Systolic"].Text = "170"; left.Inputs["Diastolic"].Text = "95";
+                w.Get<ComboBox>("period").SelectedItem = "Vitals only";
+                string alert = null;
+                Window.OnDialog(d => { alert = Window.Text(d); Window.Click(d, "OK"); });
+                Window.Click(w.Get<TabPage>("vitalsTab"), "Save Vitals");
+                Assert.Contains("High blood pressure", alert);
+                Assert.Contains("Call the clinic", alert);
+                Assert.Single(w.Store.History());
+            }
+        }
+
+        [Fact]
+        public void SettingsSaveUnitsAndFontSize()
+        {
+            using (var w = new Window())
+            {
+                var page = w.Get<TabPage>("settingsTab");
+                ((TabControl)page.Parent).SelectedTab = page;
+                Window.All(page).OfType<RadioButton>().Single(r => r.Text == "Metric (SI)").Checked = true;
+                var size = Window.All(page).OfType<ComboBox>().Single(c => c.Items.Count == 6);
+                size.SelectedIndex = 4;
+                Window.Click(page, "Save Settings");
+                Assert.Equal("Metric", Store.Text(w.Settings, "measurementUnits"));
+                Assert.Equal("14", Store.Text(w.Settings, "fontSize"));
+                Assert.Equal(14, w.Form.Font.Size);
+            }
+        }
+    }
+}
