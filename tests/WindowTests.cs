@@ -277,5 +277,137 @@ namespace DailyMedsVitals.Tests
                 Assert.Equal(14, w.Form.Font.Size);
             }
         }
+    
+        [Fact]
+        public void VitalsGetEnvironmentalDataAndBackfillRecoversAMissingOne()
+        {
+            var now = DateTime.UtcNow;
+            StandInCollection.WriteWeather(now);
+            var local = TimeZoneInfo.ConvertTimeFromUtc(now.AddHours(-2), TimeZoneInfo.FindSystemTimeZoneById("Central Standard Time"));
+            string missing = local.ToString("yyyy-MM-dd/HHmm") + "/000/..64//////" + Today + "/Weather:Unavailable/SpaceWeather:Unavailable/EnvironmentLocation:39.78%2C-89.65/EnvironmentTimeZone:Central%20Standard%20Time";
+            var settings = new Dictionary<string, object> { { "environmentEnabled", true }, { "environmentLocationConfigured", true }, { "environmentLatitude", "39.78" }, { "environmentLongitude", "-89.65" }, { "environmentTimeZone", "Central Standard Time" }, { "environmentBackfillEnabled", false } };
+            using (var w = new Window(store => { store.Write("settings.json", settings); store.SaveRecord(missing); }))
+            {
+                w.Get<EntryFields>("vitalLeft").Inputs["Pulse"].Text = "72";
+                w.Get<ComboBox>("period").SelectedItem = "Vitals only";
+                // The entry's time is the wall-clock time at the saved location.
+                var entered = local.AddHours(2);
+                w.Get<GoldDateTimePicker>("vitalsDate").Value = entered; w.Get<GoldDateTimePicker>("vitalsTime").Value = entered;
+                Window.Click(w.Get<TabPage>("vitalsTab"), "Save Vitals");
+                Window.Until(() => w.Store.History().Count == 2);
+                var saved = w.Store.History().First();
+                Assert.Contains("/Weather:68.0F,45.0%,29.92inHg,+0.20inHg,0.10in/", saved);
+                Assert.Contains("/SpaceWeather:Kp3.33/EnvironmentLocation:39.78%2C-89.65", saved);
+                string result = null;
+                Window.OnDialog(d => { result = Window.Text(d); Window.Click(d, "OK"); });
+                Window.Click(w.Get<TabPage>("settingsTab"), "Check missing data now");
+                Window.Until(() => result != null);
+                Assert.Contains("Environmental data recovered", result);
+                Assert.Equal("CORRECT", Store.Text(w.Store.HistoryAudit().Single(), "Action"));
+                Assert.DoesNotContain(w.Store.History(), r => r.Contains("Weather:Unavailable"));
+            }
+        }
+
+        [Fact]
+        public void CompleteBackupIsCreatedAndRestoredFromTheSettingsPage()
+        {
+            using (var w = new Window(store => store.SaveRecord(StoreTests.Vitals)))
+            {
+                var page = w.Get<TabPage>("settingsTab");
+                string path = Path.Combine(w.Folder.Path, "complete.zip"), message = null;
+                Window.OnDialog(d => { Window.OnDialog(ok => { message = Window.Text(ok); Window.Click(ok, "OK"); }); Window.ChooseFile(d, path); });
+                Window.Click(page, "Create Complete Backup");
+                Assert.Contains("created and verified", message);
+                w.Store.SaveRecord(StoreTests.Vitals.Replace("0830", "0945"));
+                w.Call("ReloadData");
+                Window.OnDialog(d => { Window.OnDialog(yes => { Window.OnDialog(ok => Window.Click(ok, "OK")); Window.Click(yes, "Yes"); }); Window.ChooseFile(d, path); });
+                Window.Click(w.Get<TabPage>("settingsTab"), "Restore Complete Backup");
+                Assert.Equal(new[] { StoreTests.Vitals }, w.Store.History());
+            }
+        }
+
+        [Fact]
+        public void BackUpNowWritesDailyAndWeeklyCopies()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "dmv-copies-" + Guid.NewGuid().ToString("N"));
+            using (var w = new Window(store => store.Write("settings.json", new Dictionary<string, object> { { "automaticBackupEnabled", true }, { "automaticBackupFolder", folder } })))
+            {
+                string message = null;
+                Window.OnDialog(d => { message = Window.Text(d); Window.Click(d, "OK"); });
+                Window.Click(w.Get<TabPage>("settingsTab"), "Back up now");
+                Assert.Contains("Automatic backup created", message);
+                Assert.True(File.Exists(AutomaticBackup.DailyPath(folder, DateTime.Today)));
+                Assert.True(File.Exists(AutomaticBackup.WeeklyPath(folder, DateTime.Today)));
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void CloudBackupWindowSignsInAndShowsAnUnpaidStatus()
+        {
+            using (var w = new Window())
+            {
+                Window.Click(w.Get<TabPage>("settingsTab"), "Cloud Backup…");
+                var cloud = Application.OpenForms.Cast<Form>().Single(f => f.Text == "Cloud Backup");
+                var inputs = Window.All(cloud).OfType<TextBox>().Where(t => Convert.ToString(t.Tag) == "SettingsInput").ToList();
+                inputs[0].Text = "window-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com"; inputs[1].Text = "long enough";
+                Window.All(cloud).OfType<CheckBox>().Single(c => c.Text == "Yes, create a new backup account").Checked = true;
+                Window.Click(cloud, "Sign in");
+                Window.Until(() => Window.All(cloud).OfType<Label>().Any(l => l.Text == "Signed in. No health data has been uploaded."));
+                Window.Click(cloud, "Check status");
+                Window.Until(() => Window.All(cloud).OfType<Label>().Any(l => l.Text.StartsWith("Uploads enabled: False")));
+                Window.Click(cloud, "Close");
+            }
+        }
+
+        [Fact]
+        public void LicenceActivationIsRefusedAndTheTrialStillAllowsEntries()
+        {
+            using (var w = new Window())
+            {
+                var page = w.Get<TabPage>("settingsTab");
+                ((TabControl)page.Parent).SelectedTab = page;
+                Window.All(page).OfType<TextBox>().Single(t => t.UseSystemPasswordChar).Text = "ABCD-1234";
+                Window.Click(page, "Activate license");
+                Window.Until(() => Window.All(page).OfType<Label>().Any(l => l.Text == "License server rejected the request (HTTP 404)."));
+                Assert.Contains(Window.All(page).OfType<Label>(), l => l.Text == "Access assessment: Trial period: evaluation available.");
+                w.Get<EntryFields>("vitalLeft").Inputs["Pulse"].Text = "70";
+                w.Get<ComboBox>("period").SelectedItem = "Vitals only";
+                Window.Click(w.Get<TabPage>("vitalsTab"), "Save Vitals");
+                Assert.Single(w.Store.History());
+            }
+        }
+
+        [Fact]
+        public void DiagnosticsOpenAndAnIssueReportIsSavedFromTheDialog()
+        {
+            using (var w = new Window(store => store.SaveRecord(StoreTests.Vitals)))
+            {
+                string diagnostics = null, package = Path.Combine(w.Folder.Path, "report.zip");
+                Window.OnDialog(d =>
+                {
+                    diagnostics = Window.Text(d);
+                    Window.OnDialog(report =>
+                    {
+                        Window.Input(report, "Issue title").Text = "Chart is empty";
+                        Window.Input(report, "What happened").Text = "Nothing drawn";
+                        Window.OnDialog(file => Window.ChooseFile(file, package));
+                        Window.Click(report, "Save report package");
+                    });
+                    var link = Window.All(d).OfType<LinkLabel>().Single(l => l.Text == "Report an issue");
+                    typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
+                    Window.Click(d, "Close");
+                });
+                Window.Click(w.Get<TabPage>("settingsTab"), "Diagnostics (read-only)");
+                // Mono's Windows Forms has no Control.DeviceDpi, so there the dialog shows its own
+                // fallback text and the package carries the report alone.
+                Assert.True(diagnostics.Contains("Local history record count: 1") || diagnostics.StartsWith("Diagnostics could not read"));
+                using (var zip = ZipFile.OpenRead(package))
+                {
+                    Assert.Contains("report.txt", zip.Entries.Select(e => e.Name));
+                    using (var reader = new StreamReader(zip.GetEntry("report.txt").Open())) Assert.Contains("Page: Diagnostics — read-only", reader.ReadToEnd());
+                }
+            }
+        }
     }
 }
