@@ -11,7 +11,7 @@ using Record = ValmeTix.DailyMedsVitals.Record;
 
 namespace DailyMedsVitals.Tests
 {
-    /// <summary>Tests that talk to the stand-ins (stubs/start.sh) share their data folder, so they run one at a time.</summary>
+    /// <summary>Tests that talk to the stand-ins (stubs/start.sh) or point the process at a data folder of their own run one at a time.</summary>
     [CollectionDefinition("stand-ins", DisableParallelization = true)]
     public class StandInCollection
     {

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using ValmeTix.Setup;
 using Xunit;
 
@@ -73,6 +75,114 @@ namespace DailyMedsVitals.Tests
             Assert.Equal(second, ShortcutNames.Resolve(preferred, "a.b", p => p == preferred, p => false));
             Assert.Equal(third, ShortcutNames.Resolve(preferred, "a.b", p => p != second, p => p == third));
             Assert.Throws<IOException>(() => ShortcutNames.Resolve(preferred, "a.b", p => true, p => false));
+        }
+        }
+
+    /// <summary>Packaging, install and uninstall through the Setup program's own code, with the app's real build as payload.</summary>
+    [Collection("stand-ins")]
+    public class SetupProgramTests
+    {
+        static readonly string Build = AppDomain.CurrentDomain.BaseDirectory;
+
+        static string Payload(string folder)
+        {
+            Directory.CreateDirectory(folder);
+            foreach (var name in InstallerFiles.HelpFiles.Concat(new[] { InstallerFiles.Exe, "System.Windows.Forms.DataVisualization.dll" })) File.Copy(Path.Combine(Build, name), Path.Combine(folder, name), true);
+            return folder;
+        }
+
+        [Fact]
+        public void PackageHoldsInstallerPayloadAndDocumentsAndNeedsEveryHelpFile()
+        {
+            using (var folder = new TempFolder())
+            {
+                string payload = Payload(Path.Combine(folder.Path, "source", "bin", "Release", "net48"));
+                foreach (var doc in new[] { "CUSTOMER-QUICK-START.txt", "CUSTOMER-LICENSING.txt", "CUSTOMER-PRIVACY-NOTICE.txt" }) folder.File("docs/" + doc, doc);
+                string installer = folder.File("ValmeTixSetup.exe", "setup");
+                BetaDistribution.Create(folder.Path, installer);
+                using (var zip = ZipFile.OpenRead(Path.Combine(folder.Path, "Distribution", "DailyMedsVitals-Production-0.1.76.zip")))
+                {
+                    var names = zip.Entries.Select(e => e.FullName.Substring("DailyMedsVitals-Production-0.1.76/".Length)).ToList();
+                    Assert.Contains("Install-DailyMedsVitals-Production-0.1.76.exe", names);
+                    Assert.Contains("payload/" + InstallerFiles.Exe, names);
+                    Assert.All(InstallerFiles.HelpFiles, help => Assert.Contains("payload/" + help, names));
+                    Assert.Contains("CUSTOMER-LICENSING.txt", names);
+                    Assert.Contains("INSTALL-FIRST.txt", names);
+                }
+                File.Delete(Path.Combine(payload, "Customer-Privacy.html"));
+                Assert.Equal("Build the complete application payload and help files first.", Assert.Throws<FileNotFoundException>(() => BetaDistribution.Create(folder.Path, installer)).Message);
+            }
+        }
+
+        static void WithData(TempFolder folder, Action act)
+        {
+            string previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder.Path);
+            try { act(); } finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous); }
+        }
+
+        static void Run(SetupForm form, string step)
+        {
+            try { typeof(SetupForm).GetMethod(step, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null); }
+            catch (TargetInvocationException error) { throw error.InnerException; }
+        }
+
+        [Fact]
+        public void FailedInstallRollsBackAndLeavesNoProgramFolder()
+        {
+            using (var folder = new TempFolder())
+            {
+                string payload = Path.Combine(Build, "payload");
+                WithData(folder, () =>
+                {
+                    Payload(payload);
+                    try
+                    {
+                        using (var setup = new SetupForm(false))
+                        {
+                            // Mono cannot create the Windows shell's COM object that writes the Start-menu shortcut.
+                            var failure = Assert.Throws<IOException>(() => Run(setup, "Install"));
+                            Assert.EndsWith("Previous installation settings were restored.", failure.Message);
+                        }
+                    }
+                    finally { Directory.Delete(payload, true); }
+                    Assert.False(Directory.Exists(Path.Combine(folder.Path, "Programs", "ValmeTixDailyMedsVitalsRetail")));
+                });
+            }
+        }
+
+        [Fact]
+        public void UninstallRemovesAStagedInstallationAndKeepsTheData()
+        {
+            using (var folder = new TempFolder())
+            {
+                string root = Path.Combine(folder.Path, "Programs", "ValmeTixDailyMedsVitalsRetail"), release;
+                var files = InstallerFiles.Stage(Payload(Path.Combine(folder.Path, "payload")), root, "0.1.76", out release);
+                File.WriteAllText(Path.Combine(root, "Uninstall.exe"), "helper");
+                InstallerFiles.WriteState(root, new InstallState { ProductId = InstallerFiles.ProductId, Version = "0.1.76", ActiveExe = files.Single(f => f.EndsWith("/" + InstallerFiles.Exe)), Files = files.Concat(new[] { "Uninstall.exe" }).ToArray() });
+                string data = folder.File("ValmeTixDailyMedsVitalsRetail/history.json", "[]");
+                WithData(folder, () => { using (var setup = new SetupForm(true)) Run(setup, "Uninstall"); });
+                Assert.False(Directory.Exists(root));
+                Assert.True(File.Exists(data));
+            }
+        }
+    
+        [Fact]
+        public void OpenAppStartsTheInstalledApp()
+        {
+            using (var folder = new TempFolder())
+            {
+                string root = Path.Combine(folder.Path, "Programs", "ValmeTixDailyMedsVitalsRetail"), release;
+                var files = InstallerFiles.Stage(Payload(Path.Combine(folder.Path, "payload")), root, "0.1.76", out release);
+                InstallerFiles.WriteState(root, new InstallState { ProductId = InstallerFiles.ProductId, Version = "0.1.76", ActiveExe = files.Single(f => f.EndsWith("/" + InstallerFiles.Exe)), Files = files });
+                WithData(folder, () => { using (var setup = new SetupForm(false)) Run(setup, "Launch"); });
+                // The started app makes its own settings in the same data folder.
+                string settings = Path.Combine(folder.Path, "ValmeTixDailyMedsVitalsRetail", "settings.json");
+                for (int wait = 0; wait < 300 && !File.Exists(settings); wait++) System.Threading.Thread.Sleep(100);
+                Assert.True(File.Exists(settings));
+                foreach (var process in System.Diagnostics.Process.GetProcesses())
+                    try { if (File.ReadAllText("/proc/" + process.Id + "/cmdline").Contains(release)) process.Kill(); } catch (Exception) { }
+            }
         }
     }
 }
