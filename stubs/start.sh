@@ -21,7 +21,7 @@ update-ca-certificates >/dev/null 2>&1
 for h in $hosts; do
   [ "$h" = localhost ] || grep -qE "^127\.0\.0\.1[[:space:]]+$h\$" /etc/hosts || echo "127.0.0.1 $h" >> /etc/hosts
 done
-dotnet build "$here/Stubs.csproj" -c Release -o "$data/bin" >/dev/null
+dotnet build "$here/Stubs.csproj" -c Release -o "$data/bin" -v q -nologo
 ASPNETCORE_Kestrel__Certificates__Default__Path="$cert/server.pem" ASPNETCORE_Kestrel__Certificates__Default__KeyPath="$cert/server.key" \
   nohup dotnet "$data/bin/Stubs.dll" "$data" > "$data/stubs.log" 2>&1 &
 echo $! > "$data/stubs.pid"
