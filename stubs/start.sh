@@ -10,14 +10,16 @@ data=$(mkdir -p "${1:-/tmp/dmv-stubs}" && cd "${1:-/tmp/dmv-stubs}" && pwd)
 hosts="api.weather.gov services.swpc.noaa.gov identitytoolkit.googleapis.com securetoken.googleapis.com api.lemonsqueezy.com localhost"
 cert="$data/cert"; mkdir -p "$cert"
 if [ ! -f "$cert/server.pem" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=Daily Meds stand-in CA" -keyout "$cert/ca.key" -out "$cert/ca.pem" 2>/dev/null
+  openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=Daily Meds stand-in CA $(date +%s)" -keyout "$cert/ca.key" -out "$cert/ca.pem" 2>/dev/null
   san=$(for h in $hosts; do printf 'DNS:%s,' "$h"; done)IP:127.0.0.1
   openssl req -newkey rsa:2048 -nodes -subj "/CN=api.weather.gov" -keyout "$cert/server.key" -out "$cert/server.csr" 2>/dev/null
   openssl x509 -req -in "$cert/server.csr" -CA "$cert/ca.pem" -CAkey "$cert/ca.key" -CAcreateserial -days 30 \
     -extfile <(printf 'subjectAltName=%s\nextendedKeyUsage=serverAuth\n' "$san") -out "$cert/server.pem" 2>/dev/null
 fi
+# --fresh rebuilds the bundle even when an earlier CA had this file name; cert-sync copies it into Mono's store.
 cp "$cert/ca.pem" /usr/local/share/ca-certificates/dmv-stand-in-ca.crt
-update-ca-certificates >/dev/null 2>&1
+update-ca-certificates --fresh >/dev/null 2>&1
+cert-sync /etc/ssl/certs/ca-certificates.crt >/dev/null
 for h in $hosts; do
   [ "$h" = localhost ] || grep -qE "^127\.0\.0\.1[[:space:]]+$h\$" /etc/hosts || echo "127.0.0.1 $h" >> /etc/hosts
 done

@@ -21,6 +21,9 @@ namespace DailyMedsVitals.Tests
         public MainForm Form;
         public Store Store { get { return new Store(Path.Combine(Folder.Path, "ValmeTixDailyMedsVitalsRetail")); } }
 
+        readonly Timer watchdog = new Timer { Interval = 1000 };
+        readonly List<string> unexpected = new List<string>();
+
         public Window(Action<Store> seed = null)
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder.Path);
@@ -28,6 +31,17 @@ namespace DailyMedsVitals.Tests
             Form = new MainForm();
             Form.Show();
             Application.DoEvents();
+            // A dialog that no step answers would wait forever: after 20 seconds it is closed and the test fails.
+            var opened = new Dictionary<Form, DateTime>();
+            watchdog.Tick += delegate
+            {
+                foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).ToList())
+                {
+                    if (!opened.ContainsKey(dialog)) opened[dialog] = DateTime.Now;
+                    else if (DateTime.Now - opened[dialog] > TimeSpan.FromSeconds(20)) { unexpected.Add(dialog.Text + ": " + Text(dialog)); dialog.Close(); }
+                }
+            };
+            watchdog.Start();
         }
         public T Get<T>(string field) { return (T)typeof(MainForm).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Form); }
         public object Call(string method, params object[] args) { return typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Form, args); }
@@ -74,9 +88,11 @@ namespace DailyMedsVitals.Tests
         }
         public void Dispose()
         {
+            watchdog.Dispose();
             if (!Form.IsDisposed) { Form.Close(); Form.Dispose(); }
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
             Folder.Dispose();
+            Assert.True(unexpected.Count == 0, "Unanswered dialog: " + string.Join(" | ", unexpected));
         }
     }
 
