@@ -194,6 +194,10 @@ namespace DailyMedsVitals.Tests
                 });
                 Window.Click(page, "Edit");
                 Assert.Contains("/120.85.70/", w.Store.History().Single());
+                string csv = Path.Combine(w.Folder.Path, "history.csv");
+                Window.OnDialog(d => { Window.OnDialog(file => { Window.OnDialog(ok => Window.Click(ok, "OK")); Window.ChooseFile(file, csv); }); Window.Click(d, "Choose file"); });
+                Window.Click(page, "Export CSV");
+                Assert.Contains(",120,85,70,", File.ReadAllLines(csv)[1]);
                 grid.CurrentCell = grid.Rows[0].Cells[0];
                 Window.OnDialog(d =>
                 {
