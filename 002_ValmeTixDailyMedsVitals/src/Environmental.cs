@@ -34,7 +34,11 @@ namespace ValmeTix.DailyMedsVitals {
         /// Appended to a saved line: "/Weather:…" (or "/Weather:Unavailable"), the metadata, then
         /// "/SpaceWeather:Kp3.33" (or "/SpaceWeather:Unavailable").
         /// </summary>
-        public string Suffix { get { return "/" + (Weather ?? "Weather:Unavailable") + (WeatherMetadata ?? "") + "/SpaceWeather:" + (Kp.HasValue ? "Kp" + Kp.Value.ToString("0.##", CultureInfo.InvariantCulture) : "Unavailable"); } }
+        public string Suffix { get { return "/" + (Weather ?? "Weather:Unavailable") + (WeatherMetadata ?? "") + "/" + SpaceWeather; } }
+        /// <summary>
+        /// The space-weather token as Record parses it.
+        /// </summary>
+        public string SpaceWeather { get { return "SpaceWeather:" + (Kp.HasValue ? "Kp" + Kp.Value.ToString("0.##", CultureInfo.InvariantCulture) : "Unavailable"); } }
         public string Summary {
             get {
                 string station = WeatherRecordInfo.Meta(WeatherMetadata, "WeatherStationId");
@@ -94,6 +98,7 @@ namespace ValmeTix.DailyMedsVitals {
         public const int MaximumAttempts = 3;
         public static readonly TimeSpan RetryWait = TimeSpan.FromHours(6), Window = TimeSpan.FromDays(7);
         private const string AttemptsKey = "environmentBackfillAttempts";
+        private static int Count(Dictionary<string, object> attempt) { return attempt == null ? 0 : int.Parse(Store.Text(attempt, "Count"), CultureInfo.InvariantCulture); }
         private static Dictionary<string, object> Attempts(Dictionary<string, object> settings) { object value; return settings.TryGetValue(AttemptsKey, out value) && value is Dictionary<string, object> ? (Dictionary<string, object>)value : new Dictionary<string, object>(); }
         public static EnvironmentalCandidate Select(List<string> history, Dictionary<string, object> settings, DateTime nowUtc, bool manual) {
             var attempts = Attempts(settings);
@@ -110,7 +115,7 @@ namespace ValmeTix.DailyMedsVitals {
                 if (utc > nowUtc || utc < nowUtc - Window) continue;
                 object value; var attempt = attempts.TryGetValue(record.Id, out value) ? value as Dictionary<string, object> : null;
                 DateTime last;
-                if (!manual && attempt != null && (int.Parse(Store.Text(attempt, "Count"), CultureInfo.InvariantCulture) >= MaximumAttempts
+                if (!manual && attempt != null && (Count(attempt) >= MaximumAttempts
                     || DateTime.TryParse(Store.Text(attempt, "LastUtc"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out last) && nowUtc - last.ToUniversalTime() < RetryWait)) continue;
                 return new EnvironmentalCandidate { Raw = raw, Id = record.Id, Local = record.Moment, Utc = utc, Location = location };
             }
@@ -123,7 +128,7 @@ namespace ValmeTix.DailyMedsVitals {
         public static bool Apply(Store store, EnvironmentalCandidate candidate, EnvironmentalResult result, out string newRaw, bool manual) {
             newRaw = candidate.Raw;
             string merged = WeatherRecordInfo.Merge(candidate.Raw, result.Weather, result.WeatherMetadata);
-            if (result.Kp.HasValue) merged = string.Join("/", merged.Split('/').Select(p => p == "SpaceWeather:Unavailable" ? "SpaceWeather:Kp" + result.Kp.Value.ToString("0.##", CultureInfo.InvariantCulture) : p));
+            if (result.Kp.HasValue) merged = string.Join("/", merged.Split('/').Select(p => p == "SpaceWeather:Unavailable" ? result.SpaceWeather : p));
             if (merged == candidate.Raw) return false;
             store.SaveHistoryAction("CORRECT", candidate.Raw, merged, (manual ? "Manual" : "Automatic") + " environmental data backfill: NOAA data was unavailable when the entry was saved.");
             newRaw = merged;
@@ -136,7 +141,7 @@ namespace ValmeTix.DailyMedsVitals {
         public static void RecordAttempt(Dictionary<string, object> settings, EnvironmentalCandidate candidate, string newRaw, DateTime utc, List<string> history, bool manual) {
             var attempts = Attempts(settings); object value;
             var previous = attempts.TryGetValue(candidate.Id, out value) ? value as Dictionary<string, object> : null;
-            int count = (previous == null ? 0 : int.Parse(Store.Text(previous, "Count"), CultureInfo.InvariantCulture)) + 1;
+            int count = Count(previous) + 1;
             attempts.Remove(candidate.Id);
             attempts[Record.Hash(newRaw)] = new Dictionary<string, object> { { "Count", count }, { "LastUtc", utc.ToString("o", CultureInfo.InvariantCulture) }, { "Manual", manual } };
             var present = new HashSet<string>(history.Select(Record.Hash), StringComparer.Ordinal);
