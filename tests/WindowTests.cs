@@ -217,18 +217,29 @@ namespace DailyMedsVitals.Tests
         [Fact]
         public void EnlargedGraphNavigatesAndKeepsItsPlaceAndRange()
         {
-            using (var w = new Window(store => { foreach (int day in new[] { 1, 2, 3, 20 }) store.SaveRecord(DateTime.Today.AddDays(-day).ToString("yyyy-MM-dd") + "/INDIV/0800/Pulse/" + (60 + day)); }))
+            using (var w = new Window(store => { foreach (int day in new[] { 1, 2, 3, 40 }) store.SaveRecord(DateTime.Today.AddDays(-day).ToString("yyyy-MM-dd") + "/INDIV/0800/Pulse/" + (60 + day)); }))
             {
                 w.Get<ComboBox>("metric").SelectedItem = "Pulse";
-                int shown = -1;
+                w.Get<ComboBox>("range").SelectedItem = "7 days";
+                int shown = -1, older = -1, kept = -1; double marked = 0;
                 Window.OnDialog(d =>
                 {
+                    var grid = Window.All(d).OfType<DataGridView>().Single();
+                    Window.Click(d, "90 days");
+                    older = grid.Rows.Cast<DataGridViewRow>().Count(r => (string)r.Cells["Date"].Value == DateTime.Today.AddDays(-40).ToString("yyyy-MM-dd"));
+                    grid.CurrentCell = grid.Rows[1].Cells[0];
+                    Window.Click(d, "30 days");
+                    kept = grid.CurrentRow.Index;
+                    marked = Window.All(d).OfType<InteractiveChart>().Single().ChartAreas[0].AxisX.StripLines.Single().IntervalOffset;
                     Window.Click(d, "7 days");
-                    shown = Window.All(d).OfType<DataGridView>().Single().Rows.Count;
+                    shown = grid.Rows.Count;
                     ((GraphWindow)d).NavigateGraph(Keys.Left);
                     d.Close();
                 });
                 Window.Click(w.Get<TabPage>("historyTab"), "Enlarge graph");
+                Assert.Equal(1, older);
+                Assert.Equal(1, kept);
+                Assert.Equal(DateTime.Today.AddDays(-2).AddHours(8).ToOADate(), marked);
                 Assert.Equal(3, shown);
                 Assert.Equal("7 days", w.Get<ComboBox>("range").Text);
                 Assert.NotEqual("", Store.Text(w.Settings, "largeGraphW"));

@@ -82,7 +82,7 @@ internal sealed partial class MainForm:Form{
   // Maximized is set after the bounds, so the restored bounds remain the normal-state size.
   if(string.Equals(Setting("largeGraphMaximized","false"),"true",StringComparison.OrdinalIgnoreCase))child.WindowState=FormWindowState.Maximized;
   // The enlarged graph is an interactive review surface rather than a static image:
-  // graph clicks select entries, range buttons start from the main range, and a
+  // graph clicks select entries, the window opens at the main range and each range button shows its own, and a
   // splitter lets the operator choose the proportions of graph and chronological table.
   var split=new SplitContainer{Dock=DockStyle.Fill,Orientation=Orientation.Horizontal,Panel1MinSize=160,Panel2MinSize=100,SplitterWidth=6};
   // SplitterDistance is applied on Shown, once ClientSize reflects the final bounds. The range
@@ -92,11 +92,14 @@ internal sealed partial class MainForm:Form{
   split.Panel1.Controls.Add(childChart);var childGrid=Grid();split.Panel2.Controls.Add(childGrid);
   var childControls=new FlowLayoutPanel{Dock=DockStyle.Top,Height=Math.Max(52,Font.Height+30),WrapContents=false,AutoScroll=true};child.Controls.Add(childControls);childControls.Controls.Add(EnvironmentalCredit());childControls.Controls.Add(new Label{Text="Date range:",AutoSize=true,Margin=new Padding(8,14,6,0)});var childButtons=new Dictionary<string,Button>();
   var childRangeStatus=new Label{AutoSize=true,Margin=new Padding(12,14,4,0),MinimumSize=new Size(220,24),AccessibleName="Current enlarged graph range"};childControls.Controls.Add(childRangeStatus);
-  var graphState=new GraphInteractionState(range.Text);var childRows=new List<Record>();int rangeClickCount=0;bool refreshingGraph=false;var markGraphSelection=new Action(()=>{childChart.ChartAreas[0].AxisX.StripLines.Clear();if(graphState.Selected==null||childChart.Series.Count==0)return;childChart.ChartAreas[0].AxisX.StripLines.Add(new StripLine{IntervalOffset=graphState.Selected.Moment.ToOADate(),StripWidth=0,BorderColor=Color.White,BorderWidth=3,Text="Selected"});childChart.Invalidate();});
+  var graphState=new GraphInteractionState(range.Text);var childRows=new List<Record>();bool refreshingGraph=false;var markGraphSelection=new Action(()=>{childChart.ChartAreas[0].AxisX.StripLines.Clear();if(graphState.Selected==null||childChart.Series.Count==0)return;childChart.ChartAreas[0].AxisX.StripLines.Add(new StripLine{IntervalOffset=graphState.Selected.Moment.ToOADate(),StripWidth=0,BorderColor=Color.White,BorderWidth=3,Text="Selected"});childChart.Invalidate();});
   // childRows is reassigned here, so hit-testing and arrow navigation use exactly the rows just
   // drawn. The table lists the same rows newest first.
-  var redraw=new Action(()=>{var rows=VisibleRecords();childRangeStatus.Text="Date range: "+graphState.Range;foreach(var pair in childButtons)pair.Value.BackColor=pair.Key==graphState.Range?Color.Goldenrod:pair.Key=="Custom"?Color.SeaGreen:SystemColors.Control;var chronological=graphState.Rows(rows).OrderByDescending(r=>r.Moment);childGrid.DataSource=chronological.Select(r=>new{Date=r.Moment.ToString("yyyy-MM-dd"),Time=r.Moment.ToString("hh:mm tt"),Type=r.Kind,Recognized=r.Recognized,Details=Describe(r),Readings=RecordPresentation.Readings(r,MetricUnits),Tag=r}).ToList();DrawChart(childChart,childRows=graphState.Rows(rows).ToList(),Metrics());});
-  foreach(var choice in new[]{"7 days","30 days","90 days","180 days","365 days"}){var childButtonChoice=choice;var childButton=new Button{Text=childButtonChoice,MinimumSize=new Size(86,Math.Max(36,Font.Height+10)),AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,FlatStyle=FlatStyle.Flat,UseVisualStyleBackColor=false};childButton.Click+=(er,ev)=>{graphState.Choose(childButtonChoice,VisibleRecords(),DateTime.Now);rangeClickCount=0;redraw();};childButtons[childButtonChoice]=childButton;childControls.Controls.Add(childButton);}
+  var graph=new bw{wz=this,f=child,grid=childGrid,graphState=graphState};
+  var redraw=new Action(()=>{graphState.Choose(graphState.Range,records,DateTime.Now);var rows=records.Where(new RecordFilter{since=graphState.StartDate(DateTime.Today),keys=Metrics(),graph=graph}.Matches).ToList();childRangeStatus.Text="Date range: "+graphState.Range;foreach(var pair in childButtons)pair.Value.BackColor=pair.Key==graphState.Range?Color.Goldenrod:pair.Key=="Custom"?Color.SeaGreen:SystemColors.Control;var chronological=graphState.Rows(rows).OrderByDescending(r=>r.Moment);refreshingGraph=true;childGrid.DataSource=chronological.Select(r=>new{Date=r.Moment.ToString("yyyy-MM-dd"),Time=r.Moment.ToString("hh:mm tt"),Type=r.Kind,Recognized=r.Recognized,Details=Describe(r),Readings=RecordPresentation.Readings(r,MetricUnits),Tag=r}).ToList();refreshingGraph=false;DrawChart(childChart,childRows=graphState.Rows(rows).ToList(),Metrics());
+   // A selection still in range is found again by its Raw and keeps its table row and marker.
+   var kept=graphState.Selected==null?null:childGrid.Rows.Cast<DataGridViewRow>().FirstOrDefault(row=>new SameRecord{current=graphState.Selected}.Matches((Record)row.Cells["Tag"].Value));if(kept!=null)childGrid.CurrentCell=kept.Cells[0];markGraphSelection();});
+  foreach(var choice in new[]{"7 days","30 days","90 days","180 days","365 days"}){var childButtonChoice=choice;var childButton=new Button{Text=childButtonChoice,MinimumSize=new Size(86,Math.Max(36,Font.Height+10)),AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,FlatStyle=FlatStyle.Flat,UseVisualStyleBackColor=false};childButton.Click+=new RangeButton{choice=childButtonChoice,button=childButton,graph=graph}.OnClick;childButtons[childButtonChoice]=childButton;childControls.Controls.Add(childButton);}
   Action<string> selectRaw=raw=>{foreach(DataGridViewRow row in childGrid.Rows){var r=row.Cells["Tag"].Value as Record;if(r!=null&&r.Raw==raw){childGrid.CurrentCell=row.Cells[0];break;}}};
   // When no series point is hit but the click lands on the X axis, the candidates become one point
   // per drawn row at its moment, so the nearest date can be picked.
@@ -115,7 +118,7 @@ internal sealed partial class MainForm:Form{
   childGrid.KeyDown+=(se,ev)=>{if(ev.Control&&ev.KeyCode==Keys.Enter){var r=childGrid.CurrentRow==null?null:childGrid.CurrentRow.Cells["Tag"].Value as Record;if(r!=null){configureEntry(r,true);ev.Handled=true;}}};
   // Failures while saving are ignored, so the window can always close. The window's bounds,
   // split and range are kept for the next time it opens.
-  var graph=new bw{wz=this,f=child,grid=childGrid,graphState=graphState,redraw=redraw};
+  graph.redraw=redraw;
   child.FormClosing+=(se,ev)=>{try{settings["largeGraphSplit"]=split.SplitterDistance;graph.OnWindowClosing(se,ev);}catch{}};
   // ShowDialog does not dispose the form, so it is disposed explicitly afterwards.
   ThemeControl(child);redraw();child.ShowDialog(this);child.Dispose();}
