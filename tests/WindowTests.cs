@@ -121,6 +121,7 @@ namespace DailyMedsVitals.Tests
                 var left = w.Get<EntryFields>("vitalLeft");
                 left.Inputs["Systolic"].Text = "128"; left.Inputs["Diastolic"].Text = "82"; left.Inputs["Pulse"].Text = "71";
                 w.Get<ComboBox>("period").SelectedItem = "Evening";
+                w.Get<GoldDateTimePicker>("vitalsDate").Value = w.Get<GoldDateTimePicker>("vitalsTime").Value = DateTime.Today.AddMinutes(5);
                 var checklist = w.Get<DataGridView>("checklist");
                 Assert.Equal("Lisinopril", ((Medication)checklist.Rows.Cast<DataGridViewRow>().Single().Tag).Get("Name"));
                 Window.OnDialog(d => Window.Click(d, "Yes"));
@@ -138,7 +139,8 @@ namespace DailyMedsVitals.Tests
         [Fact]
         public void SingleEntryKeepsPrnTimingAndSavesTheDose()
         {
-            using (var w = new Window(store => store.Write("medications.json", new[] { new Dictionary<string, object> { { "Id", "t1" }, { "Name", "Tylenol" }, { "Classification", "PRN" }, { "Frequency", "As needed (PRN)" }, { "Dose", "500 mg" }, { "PrnMinIntervalHours", "4" } } })))
+            var injection = new Dictionary<string, object> { { "Id", "w1" }, { "Name", "Semaglutide" }, { "Classification", "Weekly" }, { "Frequency", "Every 7 days" }, { "DosageForm", "Injection" }, { "InjectionFirstDue", DateTime.Today.AddDays(3).ToString("yyyy-MM-dd") } };
+            using (var w = new Window(store => store.Write("medications.json", new[] { new Dictionary<string, object> { { "Id", "t1" }, { "Name", "Tylenol" }, { "Classification", "PRN" }, { "Frequency", "As needed (PRN)" }, { "Dose", "500 mg" }, { "PrnMinIntervalHours", "4" } }, injection })))
             {
                 w.Call("SelectSingleType", "PRN");
                 var single = w.Get<EntryFields>("single");
@@ -150,6 +152,12 @@ namespace DailyMedsVitals.Tests
                 Assert.Equal("500 mg", saved.Get("Dose"));
                 w.Call("UpdatePrnTimingDisplay");
                 Assert.Contains("Medication schedule: WAIT until", w.Get<Label>("prnTimingLabel").Text);
+                var prn = w.Get<ComboBox>("prn"); prn.SelectedIndex = prn.Items.Count - 1;
+                Assert.Equal("Medication not listed", w.Get<ComboBox>("prn").Text);
+                Assert.True(single.Inputs.ContainsKey("Name"));
+                w.Call("SelectSingleType", "Injection");
+                var tick = DateTime.Now.AddSeconds(1.5); Window.Until(() => DateTime.Now > tick);
+                Assert.StartsWith("Next due: " + injection["InjectionFirstDue"], w.Get<Label>("prnTimingLabel").Text);
             }
         }
     
@@ -326,6 +334,7 @@ namespace DailyMedsVitals.Tests
                 w.Get<GoldDateTimePicker>("vitalsDate").Value = entered; w.Get<GoldDateTimePicker>("vitalsTime").Value = entered;
                 Window.Click(w.Get<TabPage>("vitalsTab"), "Save Vitals");
                 Window.Until(() => w.Store.History().Count == 2);
+                Assert.Contains(w.Form.Controls.OfType<Label>(), l => l.Text.StartsWith("Saved locally. "));
                 var saved = w.Store.History().First();
                 Assert.Contains("/Weather:68.0F,45.0%,29.92inHg,+0.20inHg,0.10in/", saved);
                 Assert.Contains("/SpaceWeather:Kp3.33/EnvironmentLocation:39.78%2C-89.65", saved);

@@ -457,6 +457,7 @@ namespace ValmeTix.DailyMedsVitals
             // tabs are built, so they see the tracker setting.
             InitializeInjectionTracker();
             Controls.Add(tabs);
+            Controls.Add(status);
             vitalsTab = Tab("Enter Vitals");
             todayTab = Tab("Today");
             singleTab = Tab("Single Entry / PRN");

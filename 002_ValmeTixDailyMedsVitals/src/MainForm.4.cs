@@ -284,7 +284,7 @@ namespace ValmeTix.DailyMedsVitals
 
             // Ticks every second for the life of the form to refresh the PRN timing display.
             prnTimingTimer = new Timer { Interval = 1000 };
-            prnTimingTimer.Tick += (s, e) => UpdatePrnTimingDisplay();
+            prnTimingTimer.Tick += (s, e) => { if (SelectedType == "PRN") UpdatePrnTimingDisplay(); };
             prnTimingTimer.Start();
         }
 

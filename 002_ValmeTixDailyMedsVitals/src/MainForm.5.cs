@@ -22,7 +22,7 @@ namespace ValmeTix.DailyMedsVitals
             prn.Items.AddRange(AsNeededMedications().Cast<object>().ToArray());
             // This Choice is not a Medication, so picking it leaves med null. That shows a
             // free-text Name field and no dose or reason choices from the medication.
-            if (TrackerEnabled("PRN")) prn.Items.Add(new Choice("unlisted", "Medication not listed"));
+            if (TrackerEnabled("PRN")) prn.Items.Add(previous as Choice ?? new Choice("unlisted", "Medication not listed"));
             // If the previous item is not in the new list, SelectedIndex becomes -1 and the next
             // line falls back to the first item.
             prn.SelectedItem = previous;
