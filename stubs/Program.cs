@@ -180,10 +180,12 @@ async Task<IResult> Backup(string path, HttpRequest request)
     lock (account)
     {
         bool paid = account.PaidThrough is DateTime through && through > DateTime.UtcNow;
+        // Copies stay restorable for 30 days after the paid period ends, then they are deleted.
+        if (account.PaidThrough?.AddDays(30) < DateTime.UtcNow) account.Backups.Clear();
         switch (method, path)
         {
             case ("GET", "status"):
-                return Results.Json(new { canUpload = paid && account.Enabled, enabled = account.Enabled, paidThrough = account.PaidThrough?.ToString("o"), deleteAfter = account.PaidThrough?.AddDays(90).ToString("o"), count = account.Backups.Count });
+                return Results.Json(new { canUpload = paid && account.Enabled, enabled = account.Enabled, paidThrough = account.PaidThrough?.ToString("o"), deleteAfter = account.PaidThrough?.AddDays(30).ToString("o"), count = account.Backups.Count });
             case ("POST", "enable"):
                 var keyId = (string)JsonNode.Parse(upload.ToArray())?["keyId"];
                 if (string.IsNullOrEmpty(keyId) || keyId.Length != 64) return Plain(400, "A recovery key identifier is required.");
@@ -197,6 +199,8 @@ async Task<IResult> Backup(string path, HttpRequest request)
                 if (request.Headers["x-key-id"] != account.KeyId) return Plain(409, "This backup uses a different recovery code.");
                 var backup = new StoredBackup { Id = Guid.NewGuid().ToString(), CreatedUtc = DateTime.UtcNow, Bytes = upload.ToArray() };
                 account.Backups.Add(backup);
+                // The newest 30 copies of an account are kept.
+                if (account.Backups.Count > 30) account.Backups.RemoveRange(0, account.Backups.Count - 30);
                 return Results.Json(new { id = backup.Id });
             case ("GET", "backups"):
                 return Results.Json(new { items = account.Backups.OrderByDescending(b => b.CreatedUtc).Select(b => new { id = b.Id, createdUtc = b.CreatedUtc.ToString("o"), size = b.Bytes.Length }) });

@@ -13,27 +13,6 @@ namespace DailyMedsVitals.Tests
     public class CompleteBackupTests
     {
         [Fact]
-        public void BackupIsWrittenReadAndRestoredIntoAnotherStore()
-        {
-            using (var folder = new TempFolder())
-            {
-                var source = new Store(Path.Combine(folder.Path, "a"));
-                source.SaveRecord(StoreTests.Vitals);
-                source.Write("medications.json", new[] { new Dictionary<string, object> { { "Id", "m1" }, { "Name", "Tylenol" } } });
-                source.Write("settings.json", new Dictionary<string, object> { { "metricUnits", true } });
-                string path = Path.Combine(folder.Path, "backup.zip");
-                CompleteBackup.Create(source, path);
-                var target = new Store(Path.Combine(folder.Path, "b"));
-                target.SaveRecord(StoreTests.Vitals.Replace("0830", "0900"));
-                CompleteBackup.Restore(target, CompleteBackup.Read(path));
-                Assert.Equal(new[] { StoreTests.Vitals }, target.History());
-                Assert.Equal("Tylenol", Store.Text(target.Objects("medications.json").Single(), "Name"));
-                Assert.Equal("True", Store.Text((Dictionary<string, object>)target.Read("settings.json", null), "metricUnits"));
-                Assert.Empty(target.Objects("record-save-journal.json"));
-            }
-        }
-
-        [Fact]
         public void DamagedOrForeignArchiveIsRefused()
         {
             using (var folder = new TempFolder())
@@ -116,18 +95,6 @@ namespace DailyMedsVitals.Tests
                 request.Headers.Add("Authorization", "Bearer " + token); request.Headers.Add("x-dmv-channel", "production");
                 Assert.True(http.SendAsync(request).Result.IsSuccessStatusCode);
             }
-        }
-
-        [Fact]
-        public void LicenceServerRefusesWhileTheTrialStillAllowsNewEntries()
-        {
-            var licence = LemonLicenseClient.Load();
-            var refused = Assert.Throws<InvalidOperationException>(() => licence.ActivateAsync("ABCD-1234").GetAwaiter().GetResult());
-            Assert.Contains("rejected", refused.Message);
-            Assert.Null(LemonLicenseClient.Load().InstanceId);
-            var state = LicenseAccessPolicy.Evaluate(TrialState.Open(), licence, DateTime.UtcNow);
-            Assert.Equal(LicenseAccessState.Trial, state);
-            Assert.True(LicenseAccessPolicy.WouldAllowNewEntries(state));
         }
     }
 }

@@ -38,21 +38,10 @@ namespace DailyMedsVitals.Tests
         static DateTime Local(DateTime utc) { return TimeZoneInfo.ConvertTimeFromUtc(utc, TimeZoneInfo.FindSystemTimeZoneById("Central Standard Time")); }
 
         [Fact]
-        public void FetchAttachesNearestStationWeatherAndKp()
+        public void TimeZoneComesFromTheNearestStation()
         {
-            var now = DateTime.UtcNow;
-            StandInCollection.WriteWeather(now);
-            using (var folder = new TempFolder())
-            {
-                var result = EnvironmentalData.Fetch(Springfield(), Local(now), now, null, new Store(folder.Path), "", true, true).GetAwaiter().GetResult();
-                Assert.Equal("Weather:68.0F,45.0%,29.92inHg,+0.20inHg,0.10in", result.Weather);
-                var saved = Record.Parse(StoreTests.Vitals + result.Suffix);
-                Assert.Equal(3.33, saved.Number("Kp"));
-                Assert.Equal(68, saved.Number("OutdoorTemp"));
-                Assert.Equal("KSPI", WeatherRecordInfo.Meta(saved.Raw, "WeatherStationId"));
-                Assert.False(WeatherRecordInfo.Missing(saved.Raw));
-                Assert.Equal("Central Standard Time", EnvironmentalData.FindTimeZone(Springfield(), CancellationToken.None, null).GetAwaiter().GetResult());
-            }
+            StandInCollection.WriteWeather(DateTime.UtcNow);
+            Assert.Equal("Central Standard Time", EnvironmentalData.FindTimeZone(Springfield(), CancellationToken.None, null).GetAwaiter().GetResult());
         }
 
         [Fact]

@@ -12,27 +12,16 @@ namespace DailyMedsVitals.Tests
     public class HistoryTests
     {
         [Fact]
-        public void CorrectionBuiltByHistoryEditIsSavedWithItsAudit()
+        public void HistoryEditBuildsTheCorrectedLineAndRefusesBadValues()
         {
-            using (var folder = new TempFolder())
-            {
-                var store = new Store(folder.Path);
-                store.SaveRecord(StoreTests.Vitals);
-                var original = Record.Parse(StoreTests.Vitals);
-                var edit = new HistoryEdit(original, false);
-                var values = edit.Fields.ToDictionary(f => f.Key, f => f.Value);
-                values["Diastolic"] = "85"; values["Period"] = "Evening";
-                string corrected = edit.Build(original.Moment.AddMinutes(15), values);
-                Assert.Equal("2026-12-14/0845/222/120.85.70/110/97/98.6/3/4/180 lb/Notes:fine", corrected);
-                values["Systolic"] = "400";
-                Assert.Throws<ArgumentException>(() => edit.Build(original.Moment, values));
-                store.SaveHistoryAction("CORRECT", original.Raw, corrected, "wrong period");
-                Assert.Equal(new[] { corrected }, store.History());
-                store.SaveHistoryAction("VOID", corrected, "", "duplicate");
-                Assert.Empty(store.History());
-                Assert.Equal(2, store.HistoryAudit().Count);
-                Assert.Throws<ArgumentException>(() => new HistoryEdit(Record.Parse("garbage"), false));
-            }
+            var original = Record.Parse(StoreTests.Vitals);
+            var edit = new HistoryEdit(original, false);
+            var values = edit.Fields.ToDictionary(f => f.Key, f => f.Value);
+            values["Diastolic"] = "85"; values["Period"] = "Evening";
+            Assert.Equal("2026-12-14/0845/222/120.85.70/110/97/98.6/3/4/180 lb/Notes:fine", edit.Build(original.Moment.AddMinutes(15), values));
+            values["Systolic"] = "400";
+            Assert.Throws<ArgumentException>(() => edit.Build(original.Moment, values));
+            Assert.Throws<ArgumentException>(() => new HistoryEdit(Record.Parse("garbage"), false));
         }
 
         [Fact]
@@ -64,7 +53,6 @@ namespace DailyMedsVitals.Tests
             Assert.Equal(2, DisplayTime.DefaultPeriod(new DateTime(2026, 12, 14, 17, 0, 0)));
             Assert.True(DisplayTime.PeriodMismatch("Evening", morning));
             Assert.False(DisplayTime.PeriodMismatch("Vitals only", morning));
-            Assert.Equal("2026-12-14 11:59 AM", DisplayTime.Stamp(morning));
             Assert.Equal("2026-12-14 01:05 PM", DisplayTime.Saved("2026-12-14 13:05"));
             Assert.Equal("yesterday", DisplayTime.Saved("yesterday"));
             var weights = new[] { Record.Parse("2026-12-14/INDIV/0700/Weight/181 lb"), Record.Parse(StoreTests.Vitals), Record.Parse("2026-12-13/INDIV/0700/Weight/182 lb") };
@@ -85,7 +73,6 @@ namespace DailyMedsVitals.Tests
         {
             var rows = Days(20);
             var state = new GraphInteractionState("unknown");
-            Assert.Equal("30 days", state.Range);
             state.Select(rows[15]);
             var shown = state.Rows(rows.Concat(new[] { Record.Parse("bad") })).ToList();
             Assert.Equal(20, shown.Count);

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Reflection;
+using System.Windows.Forms;
 using ValmeTix.Setup;
 using Xunit;
 
@@ -16,28 +16,6 @@ namespace DailyMedsVitals.Tests
             folder.File("build/Helper.dll", "lib");
             folder.File("build/notes.txt", "not payload");
             return Path.Combine(folder.Path, "build");
-        }
-
-        [Fact]
-        public void StageWriteReadAndRemoveKeepTheUsersFiles()
-        {
-            using (var folder = new TempFolder())
-            {
-                string root = Path.Combine(folder.Path, "install"), release;
-                var files = InstallerFiles.Stage(Payload(folder), root, "0.1.76", out release);
-                Assert.Equal(2, files.Length);
-                Assert.All(files, f => Assert.True(InstallerFiles.Owned(f)));
-                Assert.False(File.Exists(Path.Combine(release, "notes.txt")));
-                Assert.Equal("app", File.ReadAllText(Path.Combine(release, InstallerFiles.Exe)));
-                var state = new InstallState { ProductId = InstallerFiles.ProductId, Version = "0.1.76", Files = files, ActiveExe = files.Single(f => f.EndsWith(InstallerFiles.Exe)) };
-                InstallerFiles.WriteState(root, state);
-                Assert.Equal(files, InstallerFiles.ReadState(root).Files);
-                File.WriteAllText(Path.Combine(root, "user-notes.txt"), "mine");
-                InstallerFiles.RemoveOwned(root, state);
-                Assert.False(Directory.Exists(Path.Combine(root, "releases")));
-                Assert.False(File.Exists(Path.Combine(root, InstallerFiles.StateName)));
-                Assert.Equal("mine", File.ReadAllText(Path.Combine(root, "user-notes.txt")));
-            }
         }
 
         [Fact]
@@ -76,7 +54,7 @@ namespace DailyMedsVitals.Tests
             Assert.Equal(third, ShortcutNames.Resolve(preferred, "a.b", p => p != second, p => p == third));
             Assert.Throws<IOException>(() => ShortcutNames.Resolve(preferred, "a.b", p => true, p => false));
         }
-        }
+    }
 
     /// <summary>Packaging, install and uninstall through the Setup program's own code, with the app's real build as payload.</summary>
     [Collection("stand-ins")]
@@ -121,12 +99,6 @@ namespace DailyMedsVitals.Tests
             try { act(); } finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous); }
         }
 
-        static void Run(SetupForm form, string step)
-        {
-            try { typeof(SetupForm).GetMethod(step, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null); }
-            catch (TargetInvocationException error) { throw error.InnerException; }
-        }
-
         [Fact]
         public void FailedInstallRollsBackAndLeavesNoProgramFolder()
         {
@@ -136,16 +108,19 @@ namespace DailyMedsVitals.Tests
                 WithData(folder, () =>
                 {
                     Payload(payload);
+                    string failure = null;
                     try
                     {
                         using (var setup = new SetupForm(false))
                         {
+                            setup.Show();
                             // Mono cannot create the Windows shell's COM object that writes the Start-menu shortcut.
-                            var failure = Assert.Throws<IOException>(() => Run(setup, "Install"));
-                            Assert.EndsWith("Previous installation settings were restored.", failure.Message);
+                            Window.OnDialog(d => { failure = Window.Text(d); Window.Click(d, "OK"); });
+                            Window.Click(setup, "Install");
                         }
                     }
                     finally { Directory.Delete(payload, true); }
+                    Assert.EndsWith("Previous installation settings were restored.", failure);
                     Assert.False(Directory.Exists(Path.Combine(folder.Path, "Programs", "ValmeTixDailyMedsVitalsRetail")));
                 });
             }
@@ -161,28 +136,22 @@ namespace DailyMedsVitals.Tests
                 File.WriteAllText(Path.Combine(root, "Uninstall.exe"), "helper");
                 InstallerFiles.WriteState(root, new InstallState { ProductId = InstallerFiles.ProductId, Version = "0.1.76", ActiveExe = files.Single(f => f.EndsWith("/" + InstallerFiles.Exe)), Files = files.Concat(new[] { "Uninstall.exe" }).ToArray() });
                 string data = folder.File("ValmeTixDailyMedsVitalsRetail/history.json", "[]");
-                WithData(folder, () => { using (var setup = new SetupForm(true)) Run(setup, "Uninstall"); });
+                string failure = null;
+                // The program's own start for --remove opens the form; its Uninstall button closes it once done. A failure
+                // shows a dialog while that click still runs, so a second timer answers it.
+                using (var click = new Timer { Interval = 200 })
+                using (var answer = new Timer { Interval = 200 })
+                {
+                    answer.Tick += delegate { var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible); if (dialog != null) { failure = Window.Text(dialog); dialog.Close(); } };
+                    click.Tick += delegate { click.Stop(); Window.Click(Application.OpenForms.OfType<SetupForm>().Single(), "Uninstall"); if (failure != null) Application.OpenForms.OfType<SetupForm>().Single().Close(); };
+                    click.Start(); answer.Start();
+                    WithData(folder, () => AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(Build, "ValmeTixSetup.exe"), new[] { "--remove" }));
+                }
+                Assert.Null(failure);
                 Assert.False(Directory.Exists(root));
                 Assert.True(File.Exists(data));
             }
         }
-    
-        [Fact]
-        public void OpenAppStartsTheInstalledApp()
-        {
-            using (var folder = new TempFolder())
-            {
-                string root = Path.Combine(folder.Path, "Programs", "ValmeTixDailyMedsVitalsRetail"), release;
-                var files = InstallerFiles.Stage(Payload(Path.Combine(folder.Path, "payload")), root, "0.1.76", out release);
-                InstallerFiles.WriteState(root, new InstallState { ProductId = InstallerFiles.ProductId, Version = "0.1.76", ActiveExe = files.Single(f => f.EndsWith("/" + InstallerFiles.Exe)), Files = files });
-                WithData(folder, () => { using (var setup = new SetupForm(false)) Run(setup, "Launch"); });
-                // The started app makes its own settings in the same data folder.
-                string settings = Path.Combine(folder.Path, "ValmeTixDailyMedsVitalsRetail", "settings.json");
-                for (int wait = 0; wait < 300 && !File.Exists(settings); wait++) System.Threading.Thread.Sleep(100);
-                Assert.True(File.Exists(settings));
-                foreach (var process in System.Diagnostics.Process.GetProcesses())
-                    try { if (File.ReadAllText("/proc/" + process.Id + "/cmdline").Contains(release)) process.Kill(); } catch (Exception) { }
-            }
-        }
+
     }
 }

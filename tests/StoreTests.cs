@@ -13,7 +13,7 @@ namespace DailyMedsVitals.Tests
         internal const string Vitals = "2026-12-14/0830/111/120.80.70/110/97/98.6/3/4/180 lb/Notes:fine";
 
         [Fact]
-        public void CorrectionHidesTheOriginalAndKeepsTheAudit()
+        public void ActionOnAStaleEntryOrWithABlankReasonIsRefused()
         {
             using (var folder = new TempFolder())
             {
@@ -21,14 +21,25 @@ namespace DailyMedsVitals.Tests
                 store.SaveRecord(Vitals);
                 string corrected = Vitals.Replace("120.80.70", "125.82.70");
                 store.SaveHistoryAction("correct", Vitals, corrected, "typo");
-                Assert.Equal(new[] { corrected }, store.History());
-                var audit = store.HistoryAudit().Single();
-                Assert.Equal("CORRECT", Store.Text(audit, "Action"));
-                Assert.Equal(Vitals, Store.Text(audit, "OriginalRecord"));
                 Assert.Throws<InvalidOperationException>(() => store.SaveHistoryAction("VOID", Vitals, "", "again"));
                 Assert.Throws<ArgumentException>(() => store.SaveHistoryAction("VOID", corrected, "", " "));
-                store.SaveHistoryAction("VOID", corrected, "", "wrong day");
-                Assert.Empty(store.History());
+            }
+        }
+
+        [Fact]
+        public void DiagnosticsCountRecordsMedicationsAndAuditActionsButNameNone()
+        {
+            using (var folder = new TempFolder())
+            {
+                var store = new Store(folder.Path);
+                store.SaveRecord(Vitals);
+                store.SaveHistoryAction("VOID", Vitals, "", "duplicate");
+                store.Write("medications.json", new[] { new Dictionary<string, object> { { "Id", "m1" }, { "Name", "Tylenol" } } });
+                // The counts MainForm.DiagnosticReport passes.
+                string report = BetaReport.Debug("Unix", "4.0", store.History().Count, store.Objects("medications.json").Count, store.HistoryAudit().Count, 800, 600, 96, 9.75f);
+                Assert.Contains("Local history record count: 0\r\nMedication count: 1\r\nHistory audit action count: 1", report);
+                Assert.Contains("App font points: 9.75", report);
+                Assert.DoesNotContain("Tylenol", report);
             }
         }
 

@@ -160,7 +160,7 @@ namespace DailyMedsVitals.Tests
                 Assert.StartsWith("Next due: " + injection["InjectionFirstDue"], w.Get<Label>("prnTimingLabel").Text);
             }
         }
-    
+
         static Dictionary<string, object> Clinician(string id) { return new Dictionary<string, object> { { "Id", id }, { "Role", "Clinician" }, { "Name", "Dr. Ana Lee" }, { "Practice", "Valley Clinic" } }; }
 
         [Fact]
@@ -257,28 +257,24 @@ namespace DailyMedsVitals.Tests
         [Fact]
         public void ContactIsAddedWithAFormattedPhoneAndALinkedOneIsNotRemoved()
         {
-            using (var w = new Window(store => store.Write("medications.json", new[] { new Dictionary<string, object> { { "Id", "m1" }, { "Name", "Zinc" }, { "PrescriberContactId", "c1" } } })))
+            using (var w = new Window(store => { store.Write("settings.json", new Dictionary<string, object> { { "contacts", new[] { Clinician("c1") } } }); store.Write("medications.json", new[] { new Dictionary<string, object> { { "Id", "m1" }, { "Name", "Zinc" }, { "PrescriberContactId", "c1" } } }); }))
             {
                 var page = w.Get<TabPage>("contactsTab");
                 Window.OnDialog(d =>
                 {
-                    Window.Input(d, "Name").Text = "Dr. Ana Lee";
+                    Window.Input(d, "Name").Text = "Dr. Ben Ortiz";
                     Window.Input(d, "Business phone").Text = "217 555 0142";
                     Window.Input(d, "Practice / clinic").Text = "Valley Clinic";
                     Window.Click(d, "Save contact");
                 });
                 Window.Click(page, "Add clinician");
-                var card = ContactBook.Read(w.Settings).Single();
-                Assert.Equal("(217) 555-0142", card.Get("Phone"));
-                var settings = w.Settings; card.Data["Id"] = "c1"; settings["contacts"] = new[] { card.Data }; w.Store.Write("settings.json", settings);
-                typeof(MainForm).GetField("settings", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(w.Form, settings);
-                w.Call("RefreshContactsTab");
-                var grid = Window.All(page).OfType<DataGridView>().Single(); grid.CurrentCell = grid.Rows[0].Cells[0];
+                Assert.Equal("(217) 555-0142", ContactBook.Read(w.Settings).Single(c => c.Id != "c1").Get("Phone"));
+                var grid = Window.All(page).OfType<DataGridView>().Single(); grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(r => ((ContactCard)r.Tag).Id == "c1").Cells[0];
                 string refused = null;
                 Window.OnDialog(d => { refused = Window.Text(d); Window.Click(d, "OK"); });
                 Window.Click(page, "Remove selected");
                 Assert.Contains("linked to a medication or trigger", refused);
-                Assert.Single(ContactBook.Read(w.Settings));
+                Assert.Equal(2, ContactBook.Read(w.Settings).Count);
             }
         }
 
@@ -316,7 +312,7 @@ namespace DailyMedsVitals.Tests
                 Assert.Equal(14, w.Form.Font.Size);
             }
         }
-    
+
         [Fact]
         public void VitalsGetEnvironmentalDataAndBackfillRecoversAMissingOne()
         {
@@ -351,7 +347,7 @@ namespace DailyMedsVitals.Tests
         [Fact]
         public void CompleteBackupIsCreatedAndRestoredFromTheSettingsPage()
         {
-            using (var w = new Window(store => store.SaveRecord(StoreTests.Vitals)))
+            using (var w = new Window(store => { store.SaveRecord(StoreTests.Vitals); store.Write("medications.json", new[] { new Dictionary<string, object> { { "Id", "m1" }, { "Name", "Tylenol" } } }); }))
             {
                 var page = w.Get<TabPage>("settingsTab");
                 string path = Path.Combine(w.Folder.Path, "complete.zip"), message = null;
@@ -359,10 +355,13 @@ namespace DailyMedsVitals.Tests
                 Window.Click(page, "Create Complete Backup");
                 Assert.Contains("created and verified", message);
                 w.Store.SaveRecord(StoreTests.Vitals.Replace("0830", "0945"));
+                w.Store.Write("medications.json", new object[0]);
                 w.Call("ReloadData");
                 Window.OnDialog(d => { Window.OnDialog(yes => { Window.OnDialog(ok => Window.Click(ok, "OK")); Window.Click(yes, "Yes"); }); Window.ChooseFile(d, path); });
                 Window.Click(w.Get<TabPage>("settingsTab"), "Restore Complete Backup");
                 Assert.Equal(new[] { StoreTests.Vitals }, w.Store.History());
+                Assert.Equal("Tylenol", Store.Text(w.Store.Objects("medications.json").Single(), "Name"));
+                Assert.Empty(w.Store.Objects("record-save-journal.json"));
             }
         }
 
@@ -423,10 +422,14 @@ namespace DailyMedsVitals.Tests
         {
             using (var w = new Window(store => store.SaveRecord(StoreTests.Vitals)))
             {
-                string diagnostics = null, package = Path.Combine(w.Folder.Path, "report.zip");
+                string diagnostics = null, copied = null, package = Path.Combine(w.Folder.Path, "report.zip"), exported = Path.Combine(w.Folder.Path, "diagnostics.txt");
                 Window.OnDialog(d =>
                 {
                     diagnostics = Window.Text(d);
+                    Window.Click(d, "Copy Diagnostics");
+                    copied = Clipboard.GetText();
+                    Window.OnDialog(file => Window.ChooseFile(file, exported));
+                    Window.Click(d, "Export Diagnostics");
                     Window.OnDialog(report =>
                     {
                         Window.Input(report, "Issue title").Text = "Chart is empty";
@@ -439,9 +442,9 @@ namespace DailyMedsVitals.Tests
                     Window.Click(d, "Close");
                 });
                 Window.Click(w.Get<TabPage>("settingsTab"), "Diagnostics (read-only)");
-                // Mono's Windows Forms has no Control.DeviceDpi, so there the dialog shows its own
-                // fallback text and the package carries the report alone.
-                Assert.True(diagnostics.Contains("Local history record count: 1") || diagnostics.StartsWith("Diagnostics could not read"));
+                Assert.NotEqual("", diagnostics);
+                Assert.Equal(diagnostics, copied);
+                Assert.Equal(diagnostics, File.ReadAllText(exported));
                 using (var zip = ZipFile.OpenRead(package))
                 {
                     Assert.Contains("report.txt", zip.Entries.Select(e => e.Name));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 
 namespace ValmeTix.DailyMedsVitals {
@@ -40,12 +41,12 @@ namespace ValmeTix.DailyMedsVitals {
         /// <summary>
         /// One Fill column: the grid takes the free height, the buttons and the hint their own.
         /// </summary>
-        public static System.Windows.Forms.TableLayoutPanel Stack(System.Windows.Forms.Control grid, System.Windows.Forms.Control buttons, System.Windows.Forms.Control hint) {
-            var stack = new System.Windows.Forms.TableLayoutPanel { Dock = System.Windows.Forms.DockStyle.Fill, ColumnCount = 1, RowCount = 3 };
-            stack.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100));
-            stack.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100));
-            stack.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize)); stack.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
-            grid.Dock = System.Windows.Forms.DockStyle.Fill; buttons.Dock = System.Windows.Forms.DockStyle.Fill; hint.Dock = System.Windows.Forms.DockStyle.Fill;
+        public static TableLayoutPanel Stack(Control grid, Control buttons, Control hint) {
+            var stack = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3 };
+            stack.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            stack.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+            stack.RowStyles.Add(new RowStyle(SizeType.AutoSize)); stack.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            grid.Dock = DockStyle.Fill; buttons.Dock = DockStyle.Fill; hint.Dock = DockStyle.Fill;
             stack.Controls.Add(grid, 0, 0); stack.Controls.Add(buttons, 0, 1); stack.Controls.Add(hint, 0, 2);
             return stack;
         }

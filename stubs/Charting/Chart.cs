@@ -10,10 +10,10 @@ using System.Linq;
 
 namespace System.Windows.Forms.DataVisualization.Charting
 {
-    public enum ChartElementType { Nothing, Title, PlottingArea, Axis, DataPoint, Legend, StripLines }
-    public enum SeriesChartType { Point, Line, Column }
-    public enum MarkerStyle { None, Square, Circle, Diamond, Triangle, Cross, Star4, Star5, Star6, Star10 }
-    public enum ChartValueType { Auto, Double, Single, Int32, Int64, UInt32, UInt64, String, DateTime, Date, Time, DateTimeOffset }
+    public enum ChartElementType { Nothing, PlottingArea, Axis, DataPoint }
+    public enum SeriesChartType { Line, Column }
+    public enum MarkerStyle { None, Square, Circle, Triangle }
+    public enum ChartValueType { DateTime }
 
     public class NamedCollection<T> : Collection<T> { }
     public class ChartAreaCollection : NamedCollection<ChartArea> { }
@@ -87,7 +87,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
         IEnumerable<Series> In(ChartArea area) { return Series.Where(s => s.ChartArea == area.Name || s.ChartArea == "" && area == ChartAreas.FirstOrDefault()); }
 
         /// <summary>Divides the client area between titles, legend and chart areas, and scales each axis to its points.</summary>
-        void Layout(Graphics g)
+        void Arrange(Graphics g)
         {
             int top = Titles.Count * (Font.Height + 8) + 4, legend = Legends.Count > 0 && Series.Count > 0 ? Font.Height + 12 : 0;
             int height = Math.Max(1, (ClientSize.Height - top - legend) / Math.Max(1, ChartAreas.Count));
@@ -119,7 +119,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
 
         protected override void OnPaint(PaintEventArgs e)
         {
-            var g = e.Graphics; g.Clear(BackColor); Layout(g);
+            var g = e.Graphics; g.Clear(BackColor); Arrange(g);
             int y = 4;
             foreach (var title in Titles) using (var brush = new SolidBrush(title.ForeColor)) { var size = g.MeasureString(title.Text, title.Font ?? Font); g.DrawString(title.Text, title.Font ?? Font, brush, (ClientSize.Width - size.Width) / 2, y); y += Font.Height + 8; }
             foreach (var area in ChartAreas)
@@ -148,7 +148,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
                         {
                             if (series.ChartType == SeriesChartType.Line && points.Length > 1) g.DrawLines(pen, points);
                             float r = Math.Max(2, series.MarkerSize / 2f);
-                            foreach (var p in points) if (series.MarkerStyle == MarkerStyle.Square) g.FillRectangle(brush, p.X - r, p.Y - r, 2 * r, 2 * r); else if (series.MarkerStyle == MarkerStyle.Triangle) g.FillPolygon(brush, new[] { new PointF(p.X, p.Y - r), new PointF(p.X + r, p.Y + r), new PointF(p.X - r, p.Y + r) }); else if (series.MarkerStyle != MarkerStyle.None || series.ChartType == SeriesChartType.Point) g.FillEllipse(brush, p.X - r, p.Y - r, 2 * r, 2 * r);
+                            foreach (var p in points) if (series.MarkerStyle == MarkerStyle.Square) g.FillRectangle(brush, p.X - r, p.Y - r, 2 * r, 2 * r); else if (series.MarkerStyle == MarkerStyle.Triangle) g.FillPolygon(brush, new[] { new PointF(p.X, p.Y - r), new PointF(p.X + r, p.Y + r), new PointF(p.X - r, p.Y + r) }); else if (series.MarkerStyle != MarkerStyle.None) g.FillEllipse(brush, p.X - r, p.Y - r, 2 * r, 2 * r);
                         }
                     }
                 }
@@ -170,7 +170,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
         /// <summary>The nearest point within its marker (at least 8 pixels), else the plot, axis or nothing under the pixel.</summary>
         public HitTestResult HitTest(int x, int y, ChartElementType requested)
         {
-            using (var g = CreateGraphics()) Layout(g);
+            using (var g = CreateGraphics()) Arrange(g);
             var result = new HitTestResult();
             double best = double.MaxValue;
             foreach (var area in ChartAreas)
