@@ -154,7 +154,10 @@ namespace DailyMedsVitals.Tests
                 Assert.Contains("Medication schedule: WAIT until", w.Get<Label>("prnTimingLabel").Text);
                 var prn = w.Get<ComboBox>("prn"); prn.SelectedIndex = prn.Items.Count - 1;
                 Assert.Equal("Medication not listed", w.Get<ComboBox>("prn").Text);
-                Assert.True(single.Inputs.ContainsKey("Name"));
+                single.Inputs["Name"].Text = "Ibuprofen";
+                single.Inputs["Dose"].Text = "200mg";
+                Window.Click(w.Get<TabPage>("singleTab"), "Save Individual Entry");
+                Assert.Contains(w.Store.History(), line => line.Contains("/PRN/unlisted/Ibuprofen/200mg/"));
                 w.Call("SelectSingleType", "Injection");
                 var tick = DateTime.Now.AddSeconds(1.5); Window.Until(() => DateTime.Now > tick);
                 Assert.StartsWith("Next due: " + injection["InjectionFirstDue"], w.Get<Label>("prnTimingLabel").Text);

@@ -21,7 +21,7 @@ namespace ValmeTix.DailyMedsVitals
             prn = new ComboBox { Width = 600, DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat };
             prn.Items.AddRange(AsNeededMedications().Cast<object>().ToArray());
             // This Choice is not a Medication, so picking it leaves med null. That shows a
-            // free-text Name field and no dose or reason choices from the medication.
+            // free-text Name field, a typed Dose and no dose or reason choices from the medication.
             if (TrackerEnabled("PRN")) prn.Items.Add(previous as Choice ?? new Choice("unlisted", "Medication not listed"));
             // If the previous item is not in the new list, SelectedIndex becomes -1 and the next
             // line falls back to the first item.
@@ -50,7 +50,7 @@ namespace ValmeTix.DailyMedsVitals
                 // Pump medications read bolus choices, falling back to BolusDose. Other
                 // medications read PRN choices, falling back to Dose.
                 var doseChoices = med == null ? new string[0] : Choices(med, pumpMedication ? "BolusDoseChoices" : "PrnDoseChoices", pumpMedication ? "BolusDose" : "Dose");
-                var dose = single.Combo("Dose", "Dose taken", doseChoices);
+                var dose = single.Combo("Dose", "Dose taken", doseChoices, med == null);
                 if (doseChoices.Length > 0) dose.Text = doseChoices[0];
                 var reasonChoices = med == null ? new string[0] : Choices(med, "PrnReasonChoices", "Indication");
                 // The medication's own reasons come first. Blanks are dropped and case-insensitive
