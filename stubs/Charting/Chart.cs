@@ -17,7 +17,14 @@ namespace System.Windows.Forms.DataVisualization.Charting
 
     public class NamedCollection<T> : Collection<T> { }
     public class ChartAreaCollection : NamedCollection<ChartArea> { }
-    public class SeriesCollection : NamedCollection<Series> { }
+    public class SeriesCollection : NamedCollection<Series>
+    {
+        // Changing the series repaints the chart, as the framework's chart does; the points and strip
+        // lines set before that paint message is handled are drawn with it.
+        internal Control Owner;
+        protected override void ClearItems() { base.ClearItems(); Owner?.Invalidate(); }
+        protected override void InsertItem(int index, Series item) { base.InsertItem(index, item); Owner?.Invalidate(); }
+    }
     public class LegendCollection : NamedCollection<Legend> { }
     public class StripLinesCollection : Collection<StripLine> { }
     public class TitleCollection : NamedCollection<Title> { public Title Add(string text) { var title = new Title { Text = text }; Add(title); return title; } }
@@ -82,7 +89,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
         public LegendCollection Legends { get; } = new LegendCollection();
         public TitleCollection Titles { get; } = new TitleCollection();
         public event EventHandler<ChartPaintEventArgs> PostPaint;
-        public Chart() { SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true); }
+        public Chart() { Series.Owner = this; SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true); }
 
         IEnumerable<Series> In(ChartArea area) { return Series.Where(s => s.ChartArea == area.Name || s.ChartArea == "" && area == ChartAreas.FirstOrDefault()); }
 
