@@ -16,9 +16,12 @@ namespace ValmeTix.DailyMedsVitals {
         public string Label = "";
         public double Latitude, Longitude;
         public string TimeZoneId;
-        public void Validate() {
+        /// <summary>
+        /// Returns the location's time zone once the point and the zone are both valid.
+        /// </summary>
+        public TimeZoneInfo Validate() {
             if (double.IsNaN(Latitude) || double.IsNaN(Longitude) || Math.Abs(Latitude) > 90 || Math.Abs(Longitude) > 180) throw new ArgumentException("Latitude must be from -90 to 90 and longitude from -180 to 180.");
-            try { TimeZoneInfo.FindSystemTimeZoneById(TimeZoneId ?? ""); }
+            try { return TimeZoneInfo.FindSystemTimeZoneById(TimeZoneId ?? ""); }
             catch (Exception ex) when (ex is TimeZoneNotFoundException || ex is InvalidTimeZoneException || ex is ArgumentException) { throw new ArgumentException("The entry time zone \"" + TimeZoneId + "\" is not available on this computer. Choose it again in Set location."); }
         }
     }
@@ -60,8 +63,7 @@ namespace ValmeTix.DailyMedsVitals {
         /// local is the entry's wall-clock time in the location's time zone.
         /// </summary>
         public static async Task<EnvironmentalResult> Fetch(EnvironmentalLocation location, DateTime local, DateTime nowUtc, Func<string, Task<string>> get, Store store, string stationHint, bool force, bool includeSpaceWeather) {
-            location.Validate();
-            DateTime utc = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(local, DateTimeKind.Unspecified), TimeZoneInfo.FindSystemTimeZoneById(location.TimeZoneId));
+            DateTime utc = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(local, DateTimeKind.Unspecified), location.Validate());
             get = Getter(get, CancellationToken.None);
             EnvironmentalResult result = await NoaaWeather.Fetch(location, utc, nowUtc, get, store, stationHint, force).ConfigureAwait(false);
             if (!includeSpaceWeather) return result;
@@ -109,7 +111,7 @@ namespace ValmeTix.DailyMedsVitals {
                 double lat, lon; TimeZoneInfo zone;
                 if (point.Length != 2 || !double.TryParse(point[0], NumberStyles.Float, CultureInfo.InvariantCulture, out lat) || !double.TryParse(point[1], NumberStyles.Float, CultureInfo.InvariantCulture, out lon)) continue;
                 var location = new EnvironmentalLocation { Latitude = lat, Longitude = lon, TimeZoneId = WeatherRecordInfo.Meta(raw, "EnvironmentTimeZone") };
-                try { location.Validate(); zone = TimeZoneInfo.FindSystemTimeZoneById(location.TimeZoneId); } catch (ArgumentException) { continue; }
+                try { zone = location.Validate(); } catch (ArgumentException) { continue; }
                 DateTime utc;
                 try { utc = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(record.Moment, DateTimeKind.Unspecified), zone); } catch (ArgumentException) { continue; }
                 if (utc > nowUtc || utc < nowUtc - Window) continue;
