@@ -131,6 +131,8 @@ namespace DailyMedsVitals.Tests
                 string saved = w.Store.History().Single();
                 Assert.Contains("/222/128.82.71/", saved);
                 Assert.Contains("/MedsSkipped:Lisinopril%3A%20Skipped%20all", saved);
+                Window.OnDialog(d => Window.Click(d, "Yes"));
+                Assert.False((bool)w.Call("Save", saved), "Yes keeps the existing entry, so the same entry is not saved again.");
                 w.Call("RefreshToday");
                 Assert.Contains("EVENING: RECORDED at", w.Get<TextBox>("todayText").Text);
             }

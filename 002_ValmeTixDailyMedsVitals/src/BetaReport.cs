@@ -35,7 +35,7 @@ namespace ValmeTix.DailyMedsVitals
         public static string Text(string title, string page, string expected, string actual, string steps, DateTime utc)
         {
             if (string.IsNullOrWhiteSpace(title) || string.IsNullOrWhiteSpace(actual)) throw new ArgumentException("Enter an issue title and what happened.");
-            return "Daily Meds & Vitals Beta 0.1.76 issue report\r\nCreated UTC: " + utc.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ") + "\r\nPage: " + page
+            return "Daily Meds & Vitals Beta 0.1.76 issue report\r\nCreated UTC: " + utc.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture) + "\r\nPage: " + page
                 + "\r\n\r\nTitle: " + title.Trim() + "\r\n\r\nWhat happened:\r\n" + actual.Trim()
                 + "\r\n\r\nExpected result:\r\n" + expected.Trim() + "\r\n\r\nSteps to reproduce:\r\n" + steps.Trim() + "\r\n";
         }

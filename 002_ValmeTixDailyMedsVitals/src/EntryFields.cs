@@ -125,7 +125,7 @@ namespace ValmeTix.DailyMedsVitals {
         }
         public void SetLabel(string key, string title) {
             Control input; if (!Inputs.TryGetValue(key, out input) || input.Parent == null) return;
-            var label = input.Parent.Controls.OfType<Label>().FirstOrDefault(); if (label != null) label.Text = title;
+            var label = input.Parent.Controls.OfType<Label>().Concat(input.Parent.Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<Label>())).FirstOrDefault(); if (label != null) label.Text = title;
             AlignCompactRows();
         }
         public string Value(string key) { Control c; return Inputs.TryGetValue(key,out c)?c.Text.Trim():""; }

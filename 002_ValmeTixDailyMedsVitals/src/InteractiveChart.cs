@@ -11,12 +11,12 @@ namespace ValmeTix.DailyMedsVitals {
         public Action<Keys> NavigateGraph;
         /// <summary>
         /// After each chart area is drawn, store the pixel position of every tagged point so
-        /// RecordAt can fall back to the nearest one. The list is cleared first, so it always
-        /// matches the most recently painted axis scale.
+        /// RecordAt can fall back to the nearest one. The list is cleared at the first area, so it
+        /// always matches the most recently painted axis scales of every area.
         /// </summary>
         public InteractiveChart() { SetStyle(ControlStyles.Selectable,true); TabStop=true; PostPaint += delegate(object sender,ChartPaintEventArgs e){
                 ChartArea area=e.ChartElement as ChartArea; if(area==null) return;
-                PaintCaptureCount++; hitTargets.Clear();
+                PaintCaptureCount++; if(area==ChartAreas[0]) hitTargets.Clear();
                 foreach(Series series in Series){ if(series.ChartArea!=area.Name)continue;
                     foreach(DataPoint point in series.Points){ string record=point.Tag as string; if(record==null || point.IsEmpty || point.YValues.Length==0)continue;
                         double x=area.AxisX.ValueToPixelPosition(point.XValue); double y=area.AxisY.ValueToPixelPosition(point.YValues[0]);

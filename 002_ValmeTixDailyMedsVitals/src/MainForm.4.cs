@@ -191,7 +191,7 @@ namespace ValmeTix.DailyMedsVitals
             }
             // The match is on the whole raw string, so any difference in time, period, readings or
             // notes counts as a different entry.
-            if (records.Any(record => record.Raw == raw) && !Confirm("This exact entry already exists. Keep the existing entry?")) return false;
+            if (records.Any(record => record.Raw == raw) && Confirm("This exact entry already exists. Keep the existing entry?")) return false;
             // Alerts are shown before the record is written.
             ShowClinicianTriggerAlerts(Record.Parse(raw));
             store.SaveRecord(raw);

@@ -86,8 +86,9 @@ internal sealed partial class MainForm:Form{
   // splitter lets the operator choose the proportions of graph and chronological table.
   var split=new SplitContainer{Dock=DockStyle.Fill,Orientation=Orientation.Horizontal,Panel1MinSize=160,Panel2MinSize=100,SplitterWidth=6};
   // SplitterDistance is applied on Shown, once ClientSize reflects the final bounds. The range
-  // check matches Panel1MinSize and Panel2MinSize, so an out-of-range saved value is ignored.
-  child.Controls.Add(split);child.Shown+=(se,ev)=>{var saved=Setting("largeGraphSplit","");int position;if(int.TryParse(saved,out position)&&position>=160&&position<=child.ClientSize.Height-100)split.SplitterDistance=position;};
+  // check matches Panel1MinSize, the splitter width and Panel2MinSize within the split's own
+  // height, below the range buttons, so an out-of-range saved value is ignored.
+  child.Controls.Add(split);child.Shown+=(se,ev)=>{var saved=Setting("largeGraphSplit","");int position;if(int.TryParse(saved,out position)&&position>=160&&position<=split.Height-split.SplitterWidth-100)split.SplitterDistance=position;};
   var childChart=new InteractiveChart{Dock=DockStyle.Fill,TabStop=true};childChart.ChartAreas.Add(new ChartArea());childChart.Legends.Add(new Legend());
   split.Panel1.Controls.Add(childChart);var childGrid=Grid();split.Panel2.Controls.Add(childGrid);
   var childControls=new FlowLayoutPanel{Dock=DockStyle.Top,Height=Math.Max(52,Font.Height+30),WrapContents=false,AutoScroll=true};child.Controls.Add(childControls);childControls.Controls.Add(EnvironmentalCredit());childControls.Controls.Add(new Label{Text="Date range:",AutoSize=true,Margin=new Padding(8,14,6,0)});var childButtons=new Dictionary<string,Button>();

@@ -206,8 +206,8 @@ namespace ValmeTix.DailyMedsVitals {
                 // The days value must be blank or 1 to 30, and it is checked before any setting is
                 // assigned. Blank is stored as an empty string, which BowelNoMovementDays reads as
                 // 0, meaning disabled. These settings go to disk at once, separately from the
-                // trigger list's Save.
-                FlowLayoutPanel actions=Flow(false); actions.AutoSize=true; Button save=Button("Save triggers",delegate{ Run(delegate { string dayText=days.Text.Trim(); if(dayText!="") { int d; if(!int.TryParse(dayText,out d)||d<1||d>30) throw new Exception("No-bowel-movement days must be blank or from 1 to 30."); } settings["bowelTriggerClinicianId"]=((Choice)bowelClinician.SelectedItem).Key; settings["bowelNoMovementDays"]=dayText; settings["bowelAlertSigns"]=list.CheckedItems.Cast<string>().ToArray(); store.Write("settings.json", settings); dialog.DialogResult=DialogResult.OK; dialog.Close(); }); }); save.Tag="Primary";
+                // trigger list's Save, on a copy that is swapped in only after the write succeeds.
+                FlowLayoutPanel actions=Flow(false); actions.AutoSize=true; Button save=Button("Save triggers",delegate{ Run(delegate { string dayText=days.Text.Trim(); if(dayText!="") { int d; if(!int.TryParse(dayText,out d)||d<1||d>30) throw new Exception("No-bowel-movement days must be blank or from 1 to 30."); } Dictionary<string,object> candidate=new Dictionary<string,object>(settings); candidate["bowelTriggerClinicianId"]=((Choice)bowelClinician.SelectedItem).Key; candidate["bowelNoMovementDays"]=dayText; candidate["bowelAlertSigns"]=list.CheckedItems.Cast<string>().ToArray(); store.Write("settings.json", candidate); settings=candidate; dialog.DialogResult=DialogResult.OK; dialog.Close(); }); }); save.Tag="Primary";
                 actions.Controls.Add(save); actions.Controls.Add(Button("Cancel",delegate{ dialog.Close(); })); root.Controls.Add(actions,0,3); ThemeControl(dialog); dialog.ShowDialog(this);
             }
         }

@@ -146,7 +146,7 @@ namespace ValmeTix.DailyMedsVitals {
                 case "Weight":
                     // Accepts "180.5 lb" in one field. When field 4 has no unit, the unit comes
                     // from field 5.
-                    Match m = Regex.Match(At(p, 4), @"^\s*([0-9]+(?:\.[0-9]+)?)\s*(.*)$");
+                    Match m = Regex.Match(Decode(At(p, 4)), @"^\s*([0-9]+(?:\.[0-9]+)?)\s*(.*)$");
                     Numbers["Weight"] = m.Success ? Numeric(m.Groups[1].Value) : null;
                     Text["WeightUnit"] = m.Success && m.Groups[2].Value.Length > 0 ? m.Groups[2].Value.Trim() : Decode(At(p, 5));
                     break;
