@@ -34,7 +34,7 @@ namespace ValmeTix.Setup
             {
                 return ShortcutNames.Resolve(
                     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Daily Meds & Vitals.lnk"),
-                    "ValmeTix.DailyMedsVitals.Retail", File.Exists, OwnShortcut);
+                    InstallerFiles.ProductId, File.Exists, OwnShortcut);
             }
         }
         private string MenuLink
@@ -43,7 +43,7 @@ namespace ValmeTix.Setup
             {
                 return ShortcutNames.Resolve(
                     Path.Combine(menu, "Daily Meds & Vitals.lnk"),
-                    "ValmeTix.DailyMedsVitals.Retail", File.Exists, OwnShortcut);
+                    InstallerFiles.ProductId, File.Exists, OwnShortcut);
             }
         }
         private readonly string data = Path.Combine(
@@ -277,7 +277,7 @@ namespace ValmeTix.Setup
             // must also be a recorded file and the app executable.
             return target.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
                 && InstallerFiles.Owned(target.Substring(root.Length + 1))
-                && Path.GetFileName(target) == "DailyMedsVitals.CSharp.exe";
+                && Path.GetFileName(target) == InstallerFiles.Exe;
         }
 
         private void WriteShortcut(string path, string target)
@@ -329,7 +329,7 @@ namespace ValmeTix.Setup
             // When there is no payload folder, the local Release build output is used as the
             // source.
             if (!Directory.Exists(source)) source = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "source", "bin", "Release", "net48");
-            string sourceExe = Path.Combine(source, "DailyMedsVitals.CSharp.exe");
+            string sourceExe = Path.Combine(source, InstallerFiles.Exe);
             // The trailing dot keeps versions such as 0.1.760 from matching.
             if (!File.Exists(sourceExe)
                 || !FileVersionInfo.GetVersionInfo(sourceExe).FileVersion.StartsWith("0.1.76.", StringComparison.Ordinal))
@@ -341,10 +341,10 @@ namespace ValmeTix.Setup
             InstallState prior = InstallerFiles.ReadState(root);
             // With no readable state, a helper or half-written state file means the folder's owner
             // is unknown. This check runs before any change, so nothing is replaced.
-            if (prior == null && (File.Exists(Path.Combine(root, "Uninstall.exe")) || File.Exists(Path.Combine(root, "install-state.json.tmp"))))
+            if (prior == null && (File.Exists(Path.Combine(root, "Uninstall.exe")) || File.Exists(Path.Combine(root, InstallerFiles.StateName + ".tmp"))))
                 throw new IOException("Unrecognized setup files are present in the program folder. No files were replaced.");
             // Snapshot before the first mutation and restore synchronously if any step fails.
-            string statePath = Path.Combine(root, "install-state.json");
+            string statePath = Path.Combine(root, InstallerFiles.StateName);
             string helper = Path.Combine(root, "Uninstall.exe");
             string release = null;
             InstallerFiles.NoReparse(helper);
@@ -365,7 +365,7 @@ namespace ValmeTix.Setup
                     prior == null ? null : Path.Combine(Path.GetDirectoryName(InstallerFiles.SafePath(root, prior.ActiveExe)), "cloud-backup-service.json"));
                 // Staged paths use forward slashes. Single throws unless exactly one staged path
                 // is the app executable, and that also triggers rollback.
-                string activeRelative = files.Single(path => path.EndsWith("/DailyMedsVitals.CSharp.exe", StringComparison.Ordinal));
+                string activeRelative = files.Single(path => path.EndsWith("/" + InstallerFiles.Exe, StringComparison.Ordinal));
                 string activeExe = InstallerFiles.SafePath(root, activeRelative);
                 InstallerFiles.NoReparse(helper);
                 // The running setup copies itself as the uninstall helper that the registry's
@@ -377,7 +377,7 @@ namespace ValmeTix.Setup
                 if (desktop.Checked || oldDesktop != null) WriteShortcut(desktopLink, activeExe);
                 InstallState state = new InstallState
                 {
-                    ProductId = "ValmeTix.DailyMedsVitals.Retail",
+                    ProductId = InstallerFiles.ProductId,
                     Version = Version,
                     ActiveExe = activeRelative,
                     Files = prior == null ? files.Concat(new[] { "Uninstall.exe" }).Distinct(StringComparer.OrdinalIgnoreCase).ToArray()
