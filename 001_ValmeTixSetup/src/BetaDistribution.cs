@@ -44,7 +44,7 @@ namespace ValmeTix.Setup
         private static void Copy(ZipArchive zip, string name, string source)
         {
             InstallerFiles.NoReparse(source);
-            using (Stream entry = zip.CreateEntry(name, CompressionLevel.Optimal).Open()) using (FileStream separate = File.OpenRead(source)) separate.CopyTo(entry);
+            using (Stream entry = zip.CreateEntry(name, CompressionLevel.Optimal).Open()) using (FileStream file = File.OpenRead(source)) file.CopyTo(entry);
         }
     }
 }

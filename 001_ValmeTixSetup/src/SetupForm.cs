@@ -27,8 +27,8 @@ namespace ValmeTix.Setup
         private readonly string menu = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.Programs),
             "ValmeTix Software");
-        // The per-user desktop folder.
-        private string desktopLink
+        // The shortcut in the per-user desktop folder.
+        private string DesktopLink
         {
             get
             {
@@ -62,7 +62,7 @@ namespace ValmeTix.Setup
             Text = (remove ? "Uninstall " : "Install ") + Product + " " + Version;
             Font = new Font("Segoe UI", 12F);
             BackColor = Color.Black;
-            ForeColor = SetupForm.Gold;
+            ForeColor = Gold;
             StartPosition = FormStartPosition.CenterScreen;
 
             // Size within the visible working area (below the taskbar), with a resizable
@@ -96,7 +96,7 @@ namespace ValmeTix.Setup
             // Only creates the label; callers add it to the body themselves.
             Func<string, Label> add = delegate(string text)
             {
-                var item = new Label
+                return new Label
                 {
                     Text = text,
                     AutoSize = true,
@@ -104,7 +104,6 @@ namespace ValmeTix.Setup
                     MaximumSize = new Size(700, 0),
                     Margin = new Padding(4, 4, 4, 12)
                 };
-                return item;
             };
             var title = add(Product + " " + Version);
             title.Font = new Font(Font.FontFamily, 18F, FontStyle.Bold);
@@ -354,7 +353,7 @@ namespace ValmeTix.Setup
             byte[] oldState = InstallerFiles.Bytes(statePath);
             byte[] oldHelper = InstallerFiles.Bytes(helper);
             byte[] oldMenu = InstallerFiles.Bytes(MenuLink);
-            byte[] oldDesktop = InstallerFiles.Bytes(desktopLink);
+            byte[] oldDesktop = InstallerFiles.Bytes(DesktopLink);
             // The per-user uninstall entry is the one state not confined to the program folder or shell links.
             RegistryImage oldRegistry = RegistryImage.Read(UninstallKey);
             try
@@ -374,7 +373,7 @@ namespace ValmeTix.Setup
                 WriteShortcut(MenuLink, activeExe);
                 // A desktop link that existed before the upgrade is rewritten even when the box is
                 // unchecked, so it follows the new release.
-                if (desktop.Checked || oldDesktop != null) WriteShortcut(desktopLink, activeExe);
+                if (desktop.Checked || oldDesktop != null) WriteShortcut(DesktopLink, activeExe);
                 InstallState state = new InstallState
                 {
                     ProductId = InstallerFiles.ProductId,
@@ -398,18 +397,14 @@ namespace ValmeTix.Setup
                     try { work(); }
                     catch (Exception error) { rollbackFailures.Add(error.Message); }
                 };
-                // Every restore runs even if an earlier one throws; each failure message is
-                // collected.
                 tryStep(() => InstallerFiles.RestoreBytes(statePath, oldState));
                 tryStep(() => InstallerFiles.RestoreBytes(helper, oldHelper));
                 tryStep(() => InstallerFiles.RestoreBytes(MenuLink, oldMenu));
-                tryStep(() => InstallerFiles.RestoreBytes(desktopLink, oldDesktop));
+                tryStep(() => InstallerFiles.RestoreBytes(DesktopLink, oldDesktop));
                 tryStep(() => RegistryImage.Restore(UninstallKey, oldRegistry));
                 if (release != null && Directory.Exists(release)) tryStep(() => Directory.Delete(release, true));
                 tryStep(() =>
                 {
-                    // Discard emptied release and program directories; a folder that still
-                    // holds anything is left in place.
                     string releases = Path.Combine(root, "releases");
                     // The releases folder and program folder are removed only when empty, so
                     // anything left in them survives.
@@ -433,10 +428,10 @@ namespace ValmeTix.Setup
             foreach (string file in state.Files) InstallerFiles.SafePath(root, file);
             // Ownership is decided before program files are removed, because the check inspects
             // link targets inside the program folder.
-            bool ownsMenu = OwnShortcut(MenuLink), ownsDesktop = OwnShortcut(desktopLink);
+            bool ownsMenu = OwnShortcut(MenuLink), ownsDesktop = OwnShortcut(DesktopLink);
             InstallerFiles.RemoveOwned(root, state);
             if (ownsMenu && File.Exists(MenuLink)) File.Delete(MenuLink);
-            if (ownsDesktop && File.Exists(desktopLink)) File.Delete(desktopLink);
+            if (ownsDesktop && File.Exists(DesktopLink)) File.Delete(DesktopLink);
             // The shared ValmeTix Software menu folder is removed only when nothing else is left in
             // it.
             if (Directory.Exists(menu) && !Directory.EnumerateFileSystemEntries(menu).Any()) Directory.Delete(menu);
@@ -485,9 +480,9 @@ namespace ValmeTix.Setup
                 start.UseShellExecute = false;
                 // A null process means no new process was started. Disposing only releases the
                 // handle; the app keeps running.
-                using (Process ignored = Process.Start(start))
+                using (Process process = Process.Start(start))
                 {
-                    if (ignored == null) throw new IOException("Windows did not start the production app.");
+                    if (process == null) throw new IOException("Windows did not start the production app.");
                 }
                 Close();
             }
