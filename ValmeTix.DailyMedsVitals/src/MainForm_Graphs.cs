@@ -97,7 +97,7 @@ internal sealed partial class MainForm:Form{
   Action<string> selectRaw=raw=>{foreach(DataGridViewRow row in childGrid.Rows){var r=row.Cells["Tag"].Value as Record;if(r!=null&&r.Raw==raw){childGrid.CurrentCell=row.Cells[0];break;}}};
   // childRows is reassigned here, so hit-testing and arrow navigation use exactly the rows just
   // drawn. The table lists the same rows newest first.
-  var graph=new bw{wz=this,f=child,grid=childGrid,graphState=graphState};
+  var graph=new LargeGraph{form=this,window=child,grid=childGrid,graphState=graphState};
   var redraw=new Action(()=>{graphState.Choose(graphState.Range,records,DateTime.Now);var rows=records.Where(new RecordFilter{since=graphState.StartDate(DateTime.Today),keys=Metrics(),graph=graph}.Matches).ToList();childRangeStatus.Text="Date range: "+graphState.Range;foreach(var pair in childButtons)pair.Value.BackColor=pair.Key==graphState.Range?Color.Goldenrod:pair.Key=="Custom"?Color.SeaGreen:SystemColors.Control;var chronological=graphState.Rows(rows).OrderByDescending(r=>r.Moment);refreshingGraph=true;childGrid.DataSource=chronological.Select(r=>new{Date=r.Moment.ToString("yyyy-MM-dd"),Time=r.Moment.ToString("hh:mm tt"),Type=r.Kind,Recognized=r.Recognized,Details=Describe(r),Readings=RecordPresentation.Readings(r,MetricUnits),Tag=r}).ToList();refreshingGraph=false;DrawChart(childChart,childRows=graphState.Rows(rows).ToList(),Metrics());
    // A selection still in range is found again by its Raw and keeps its table row and marker.
    if(graphState.Selected!=null)selectRaw(graphState.Selected.Raw);markGraphSelection();});

@@ -8,7 +8,7 @@ namespace ValmeTix.DailyMedsVitals
 {
     internal sealed partial class MainForm : Form
     {
-        sealed partial class bw
+        sealed partial class LargeGraph
         {
             public void OnGridKeyDown(object sender, KeyEventArgs e)
             {
@@ -16,7 +16,7 @@ namespace ValmeTix.DailyMedsVitals
                 // also act on the key press.
                 if (e.KeyCode == Keys.Return && grid.CurrentRow != null)
                 {
-                    wz.ShowRecordDetails((Record)grid.CurrentRow.Tag);
+                    form.ShowRecordDetails((Record)grid.CurrentRow.Tag);
                     e.Handled = true;
                     e.SuppressKeyPress = true;
                 }
@@ -26,18 +26,18 @@ namespace ValmeTix.DailyMedsVitals
             {
                 // When maximized or minimized, Bounds is not the normal-size window, so
                 // RestoreBounds is saved instead and the maximized state is kept in its own flag.
-                var state = f.WindowState == FormWindowState.Normal ? f.Bounds : f.RestoreBounds;
-                wz.settings["largeGraphX"] = state.X;
-                wz.settings["largeGraphY"] = state.Y;
-                wz.settings["largeGraphW"] = state.Width;
-                wz.settings["largeGraphH"] = state.Height;
-                wz.settings["largeGraphMaximized"] = f.WindowState == FormWindowState.Maximized;
-                wz.store.Write("settings.json", wz.settings);
+                var state = window.WindowState == FormWindowState.Normal ? window.Bounds : window.RestoreBounds;
+                form.settings["largeGraphX"] = state.X;
+                form.settings["largeGraphY"] = state.Y;
+                form.settings["largeGraphW"] = state.Width;
+                form.settings["largeGraphH"] = state.Height;
+                form.settings["largeGraphMaximized"] = window.WindowState == FormWindowState.Maximized;
+                form.store.Write("settings.json", form.settings);
                 // The graph's range is copied back to the main range list only when that list
                 // offers the same choice.
-                if (wz.range.Items.Contains(graphState.Range))
+                if (form.range.Items.Contains(graphState.Range))
                 {
-                    wz.range.SelectedItem = graphState.Range;
+                    form.range.SelectedItem = graphState.Range;
                 }
             }
         }
@@ -56,7 +56,7 @@ namespace ValmeTix.DailyMedsVitals
         {
             public DateTime since;
             public string[] keys;
-            public MainForm.bw graph;
+            public MainForm.LargeGraph graph;
 
             public bool Matches(Record r)
             {
@@ -66,7 +66,7 @@ namespace ValmeTix.DailyMedsVitals
                 return r.Recognized
                     && r.Moment >= since
                     && (keys.Length == 0 || keys.Any(k => r.Number(k).HasValue))
-                    && (!Record.SelfCare.Contains(graph.wz.metric.Text) || r.Type == graph.wz.metric.Text);
+                    && (!Record.SelfCare.Contains(graph.form.metric.Text) || r.Type == graph.form.metric.Text);
             }
         }
 
@@ -78,7 +78,7 @@ namespace ValmeTix.DailyMedsVitals
             public object Format(string key)
             {
                 // Keys with no number show as an empty cell rather than a converted value.
-                return !r.Number(key).HasValue ? "" : (object)UnitConversions.DisplayText(r, key, filter.graph.wz.MetricUnits);
+                return !r.Number(key).HasValue ? "" : UnitConversions.DisplayText(r, key, filter.graph.form.MetricUnits);
             }
         }
 
@@ -97,18 +97,17 @@ namespace ValmeTix.DailyMedsVitals
         {
             public string choice;
             public Button button;
-            public MainForm.bw graph;
+            public MainForm.LargeGraph graph;
 
             public void OnClick(object sender, EventArgs e)
             {
                 // The range is applied and redrawn first; the main list is then synced only if it
                 // holds this choice, and focus returns to the clicked button.
                 graph.graphState.SelectRange(choice);
-                ++graph.rangeClickCount;
                 graph.redraw();
-                if (graph.wz.range.Items.Contains(choice))
+                if (graph.form.range.Items.Contains(choice))
                 {
-                    graph.wz.range.SelectedItem = choice;
+                    graph.form.range.SelectedItem = choice;
                 }
 
                 button.Focus();

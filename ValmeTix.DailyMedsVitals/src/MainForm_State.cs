@@ -97,12 +97,11 @@ namespace ValmeTix.DailyMedsVitals {
             finally { foreach (Control control in photoControls) control.Enabled = true; }
         }
 
-        sealed partial class bw {
-            public MainForm wz;
-            public Form f;
+        sealed partial class LargeGraph {
+            public MainForm form;
+            public Form window;
             public DataGridView grid;
             public GraphInteractionState graphState;
-            public int rangeClickCount;
             public Action redraw;
         }
     }
