@@ -263,15 +263,15 @@ namespace ValmeTix.DailyMedsVitals
                         // A height of 0 in MaximumSize means unlimited, so an AutoSize label wraps
                         // at this width and grows downward instead of widening the section.
                         if (item is Label) item.MaximumSize = new Size(width, 0);
-                        FlowLayoutPanel row2 = item as FlowLayoutPanel;
-                        if (row2 != null)
+                        FlowLayoutPanel buttonRow = item as FlowLayoutPanel;
+                        if (buttonRow != null)
                         {
                             // Minimum and maximum are both pinned to the same width, so each
                             // button row spans the section exactly while its height follows its
                             // contents.
-                            row2.MaximumSize = new Size(width, 0);
-                            row2.MinimumSize = new Size(width, 0);
-                            row2.Width = width;
+                            buttonRow.MaximumSize = new Size(width, 0);
+                            buttonRow.MinimumSize = new Size(width, 0);
+                            buttonRow.Width = width;
                         }
                         if (item is TextBox) item.Width = width;
                     }

@@ -59,10 +59,10 @@ namespace ValmeTix.DailyMedsVitals
                 p.Controls.Add(advanced);
                 var manual = Flow(true);
                 manual.Padding = new Padding(0);
-                var mf = new EntryFields(manual);
+                var manualFields = new EntryFields(manual);
                 p.Controls.Add(manual);
-                var latitude = mf.Text("Latitude", "Latitude (-90 to 90)", false);
-                var longitude = mf.Text("Longitude", "Longitude (-180 to 180)", false);
+                var latitude = manualFields.Text("Latitude", "Latitude (-90 to 90)", false);
+                var longitude = manualFields.Text("Longitude", "Longitude (-180 to 180)", false);
                 // The fields always show the saved coordinates, so Advanced mode starts from them.
                 latitude.Text = location.Latitude.ToString(CultureInfo.InvariantCulture);
                 longitude.Text = location.Longitude.ToString(CultureInfo.InvariantCulture);

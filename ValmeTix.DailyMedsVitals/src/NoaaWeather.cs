@@ -81,10 +81,10 @@ namespace ValmeTix.DailyMedsVitals {
         }
         public static NoaaObservation ParseObservation(object feature, string station, DateTime now) {
             Dictionary<string, object> p = Map(Get(Map(feature), "properties"));
-            string sid = Store.Text(p, "stationId"), sstation = Store.Text(p, "station");
+            string stationId = Store.Text(p, "stationId"), stationUrl = Store.Text(p, "station");
             // A report naming a different station is rejected; a missing station field is allowed.
-            if (sid != "" && sid != station) return null;
-            if (sstation != "" && sstation != "https://api.weather.gov/stations/" + station) return null;
+            if (stationId != "" && stationId != station) return null;
+            if (stationUrl != "" && stationUrl != "https://api.weather.gov/stations/" + station) return null;
             // Timestamps without an offset are read as UTC. Reports later than now are dropped.
             DateTime time; if (!DateTime.TryParse(Store.Text(p, "timestamp"), Inv, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out time) || time > now) return null;
             return new NoaaObservation { Time = time, Temperature = Quantity(p, "temperature", "temp"), Humidity = Quantity(p, "relativeHumidity", "humidity"), Pressure = Quantity(p, "seaLevelPressure", "pressure"), Rain1 = Quantity(p, "precipitationLastHour", "rain"), Rain3 = Quantity(p, "precipitationLast3Hours", "rain"), Rain6 = Quantity(p, "precipitationLast6Hours", "rain") };
