@@ -30,7 +30,7 @@ namespace ValmeTix.DailyMedsVitals
             // && binds tighter than ||, so the path test passes only for "/" (a bare host) or
             // "/api".
             if (!Uri.TryCreate(config.Endpoint, UriKind.Absolute, out uri) || uri.Scheme != "https" || uri.AbsolutePath != "/" && uri.AbsolutePath != "/api" || uri.Query != "" || uri.Fragment != "" || uri.UserInfo != "" || string.IsNullOrWhiteSpace(config.ApiKey)) throw new InvalidDataException("Backup service configuration is invalid.");
-            if (config.Channel != "production") throw new InvalidDataException("Backup service channel does not match this app.");
+            if (config.Channel != CloudBackupBuild.Channel) throw new InvalidDataException("Backup service channel does not match this app.");
             // Placeholder values containing "CONFIGURE-", or any endpoint mentioning "beta", are
             // refused for production.
             if (config.Endpoint.IndexOf("CONFIGURE-", StringComparison.OrdinalIgnoreCase) >= 0 || config.ApiKey.IndexOf("CONFIGURE-", StringComparison.OrdinalIgnoreCase) >= 0 || config.Endpoint.IndexOf("beta", StringComparison.OrdinalIgnoreCase) >= 0)

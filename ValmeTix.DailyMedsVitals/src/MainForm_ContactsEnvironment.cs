@@ -131,7 +131,7 @@ namespace ValmeTix.DailyMedsVitals
                         if (picker.ShowDialog(this) != DialogResult.OK) return;
                         // The size is checked before reading. Base64 grows data by 4/3, so a
                         // 350,000-byte file is stored as about 466,668 characters.
-                        var info = new FileInfo(picker.FileName); if (info.Length > 350000) throw new Exception("Choose an image smaller than 350 KB.");
+                        var info = new FileInfo(picker.FileName); if (info.Length > ContactPhoto.MaximumBytes) throw new Exception("Choose an image smaller than 350 KB.");
                         card.Data["Photo"] = Convert.ToBase64String(File.ReadAllBytes(picker.FileName)); photoLabel.Text = Path.GetFileName(picker.FileName); updatePhoto();
                     }
                 });

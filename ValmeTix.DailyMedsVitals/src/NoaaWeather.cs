@@ -72,11 +72,11 @@ namespace ValmeTix.DailyMedsVitals {
             if (kind == "humidity") return unit == "wmoUnit:percent" && v >= 0 && v <= 100 ? v : (double?)null;
             if (kind == "pressure") {
                 // 101325 Pa / 3386.389 or 1013.25 hPa / 33.86389 both give about 29.92 inHg.
-                if (unit == "wmoUnit:Pa") v /= 3386.389; else if (unit == "wmoUnit:hPa") v /= 33.86389; else if (unit != "wmoUnit:inHg") return null;
+                if (unit == "wmoUnit:Pa") v /= 3386.389; else if (unit == "wmoUnit:hPa") v /= UnitConversions.HpaPerInHg; else if (unit != "wmoUnit:inHg") return null;
                 return v >= 20 && v <= 35 ? v : (double?)null;
             }
             // Any kind not matched above is treated as rain; 25.4 mm gives 1.00 in.
-            if (unit == "wmoUnit:mm") v /= 25.4; else if (unit != "wmoUnit:in") return null;
+            if (unit == "wmoUnit:mm") v /= UnitConversions.MmPerInch; else if (unit != "wmoUnit:in") return null;
             return v >= 0 && v <= 100 ? v : (double?)null;
         }
         public static NoaaObservation ParseObservation(object feature, string station, DateTime now) {
@@ -120,7 +120,7 @@ namespace ValmeTix.DailyMedsVitals {
         }
         public static EnvironmentalResult Select(NoaaWeatherHistory history, EnvironmentalLocation location, DateTime utc) {
             EnvironmentalResult result = new EnvironmentalResult();
-            Dictionary<string, string> meta = new Dictionary<string, string> { { "WeatherProvider", "NOAA-NWS-v1" } };
+            Dictionary<string, string> meta = new Dictionary<string, string> { { "WeatherProvider", WeatherRecordInfo.NoaaProvider } };
             // Slots are temperature, humidity, pressure, change and rain. Unset slots join as
             // empty, e.g. "Weather:68.0F,,29.92inHg,,".
             Dictionary<string, string> times = new Dictionary<string, string>(); string[] fields = new string[5];
