@@ -35,17 +35,17 @@ namespace ValmeTix.DailyMedsVitals
             // A NaN, infinite or negative interval means no interval.
             if (double.IsNaN(intervalMinutes) || double.IsInfinity(intervalMinutes) || intervalMinutes < 0) intervalMinutes = 0;
             maximum = Math.Max(0, maximum);
-            var byRaw = records ?? Enumerable.Empty<Record>();
+            var allRecords = records ?? Enumerable.Empty<Record>();
             // Records are de-duplicated by their Raw text before filtering, so a line logged twice
             // counts once toward the maximum. Unlisted medicines match by name: pump names by
             // trimmed, case-insensitive equality, as-needed names by their Normalized form.
-            var recognized = byRaw.Where(r => r != null).GroupBy(r => r.Raw, StringComparer.Ordinal).Select(g => g.First()).Where(r =>
+            var doseTimes = allRecords.Where(r => r != null).GroupBy(r => r.Raw, StringComparer.Ordinal).Select(g => g.First()).Where(r =>
                 r.Recognized && r.Type == (pump ? "PumpBolus" : "PRN") && r.Moment <= asOf && (!string.IsNullOrWhiteSpace(id) && r.Get("MedicationId") == id ||
                 (r.Get("MedicationId") == "unlisted" && (pump ? string.Equals(r.Get("Medication").Trim(), (name ?? "").Trim(), StringComparison.OrdinalIgnoreCase) : Normalized(r.Get("Medication")) == Normalized(name)))))
                 .Select(r => r.Moment).OrderBy(d => d).ToList();
             // A dose exactly 24 hours old is already outside the rolling window.
-            var recent = recognized.Where(d => pump && calendarDay ? d >= asOf.Date : d > asOf.AddHours(-24)).ToList();
-            DateTime? last = recognized.Count > 0 ? recognized.Last() : (DateTime?)null;
+            var recent = doseTimes.Where(d => pump && calendarDay ? d >= asOf.Date : d > asOf.AddHours(-24)).ToList();
+            DateTime? last = doseTimes.Count > 0 ? doseTimes.Last() : (DateTime?)null;
             DateTime? next = last.HasValue && intervalMinutes > 0 ? last.Value.AddMinutes(intervalMinutes) : (DateTime?)null;
             if (maximum > 0 && recent.Count >= maximum)
             {
