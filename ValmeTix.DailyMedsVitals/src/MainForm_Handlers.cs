@@ -119,7 +119,6 @@ namespace ValmeTix.DailyMedsVitals
             public ContactCard card;
             public MainForm form;
             public string role;
-            public Predicate<ContactCard> sameCard;
 
             public bool IsSameCard(ContactCard c)
             {
@@ -150,10 +149,6 @@ namespace ValmeTix.DailyMedsVitals
             public FlowLayoutPanel body;
             public Action fitFields;
             public MainForm.ContactEditDialog owner;
-            public Action choosePhoto;
-            public Action rotateLeft;
-            public Action rotateRight;
-            public Action clearPhoto;
 
             public void ShowPhoto()
             {
@@ -175,7 +170,7 @@ namespace ValmeTix.DailyMedsVitals
 
             public void OnChoosePhoto()
             {
-                owner.edit.form.Run(choosePhoto ?? (choosePhoto = ChoosePhoto));
+                owner.edit.form.Run(ChoosePhoto);
             }
 
             public void ChoosePhoto()
@@ -204,7 +199,7 @@ namespace ValmeTix.DailyMedsVitals
 
             public void OnRotateLeft()
             {
-                owner.edit.form.Run(rotateLeft ?? (rotateLeft = RotateLeft));
+                owner.edit.form.Run(RotateLeft);
             }
 
             public void RotateLeft()
@@ -215,7 +210,7 @@ namespace ValmeTix.DailyMedsVitals
 
             public void OnRotateRight()
             {
-                owner.edit.form.Run(rotateRight ?? (rotateRight = RotateRight));
+                owner.edit.form.Run(RotateRight);
             }
 
             public void RotateRight()
@@ -226,7 +221,7 @@ namespace ValmeTix.DailyMedsVitals
 
             public void OnSave()
             {
-                owner.edit.form.Run(new Action(Save));
+                owner.edit.form.Run(Save);
             }
 
             public void Save()
@@ -246,7 +241,7 @@ namespace ValmeTix.DailyMedsVitals
                 var list = owner.edit.form.Contacts();
                 // Any card with the same Id is removed before adding, so saving replaces an
                 // existing card or adds a new one, placing it last.
-                list.RemoveAll(owner.edit.sameCard ?? (owner.edit.sameCard = c => c.Id == owner.edit.card.Id));
+                list.RemoveAll(owner.edit.IsSameCard);
                 list.Add(owner.edit.card);
                 owner.edit.form.CommitContacts(list);
                 owner.dialog.Close();
@@ -296,12 +291,11 @@ namespace ValmeTix.DailyMedsVitals
         {
             public Control input;
             public MainForm.ContactEditControls controls;
-            public Action format;
 
             public void OnLeave(object sender, EventArgs args)
             {
                 // The birth date is tidied as soon as the input loses focus.
-                controls.owner.edit.form.Run(format ?? (format = FormatDate));
+                controls.owner.edit.form.Run(FormatDate);
             }
 
             public void FormatDate()
