@@ -115,8 +115,8 @@ internal sealed partial class MainForm:Form{
   childGrid.SelectionChanged+=(se,ev)=>{try{if(refreshingGraph||childGrid.CurrentRow==null)return;var r=childGrid.CurrentRow.Cells["Tag"].Value as Record;graphState.Select(r);markGraphSelection();}catch{}};
   // SuppressKeyPress keeps arrow keys from also moving focus.
   childChart.KeyDown+=(se,ev)=>{if(ev.KeyCode==Keys.Left||ev.KeyCode==Keys.Right||ev.KeyCode==Keys.Up||ev.KeyCode==Keys.Down){ev.SuppressKeyPress=ev.Handled=true;navigateGraph(ev.KeyCode);}};
-  childGrid.CellDoubleClick+=(se,ev)=>{try{if(ev.RowIndex<0)return;var r=childGrid.Rows[ev.RowIndex].Cells["Tag"].Value as Record;if(r!=null){graphState.Select(r);markGraphSelection();configureEntry(r,true);}}catch(Exception ex){AppDialog.ShowError(this,ex);}};
-  childGrid.KeyDown+=(se,ev)=>{if(ev.Control&&ev.KeyCode==Keys.Enter){var r=childGrid.CurrentRow==null?null:childGrid.CurrentRow.Cells["Tag"].Value as Record;if(r!=null){configureEntry(r,true);ev.Handled=true;}}};
+  childGrid.CellDoubleClick+=(se,ev)=>{try{if(ev.RowIndex<0)return;var r=childGrid.Rows[ev.RowIndex].Cells["Tag"].Value as Record;if(r!=null){graphState.Select(r);markGraphSelection();SelectInHistory(r,true);}}catch(Exception ex){AppDialog.ShowError(this,ex);}};
+  childGrid.KeyDown+=(se,ev)=>{if(ev.Control&&ev.KeyCode==Keys.Enter){var r=childGrid.CurrentRow==null?null:childGrid.CurrentRow.Cells["Tag"].Value as Record;if(r!=null){SelectInHistory(r,true);ev.Handled=true;}}};
   // Failures while saving are ignored, so the window can always close. The window's bounds,
   // split and range are kept for the next time it opens.
   graph.redraw=redraw;

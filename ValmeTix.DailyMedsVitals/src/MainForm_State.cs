@@ -83,7 +83,7 @@ namespace ValmeTix.DailyMedsVitals {
         /// <summary>
         /// Selects the record in History, and opens its details when asked.
         /// </summary>
-        private void configureEntry(Record record, bool open) {
+        private void SelectInHistory(Record record, bool open) {
             foreach (DataGridViewRow row in historyGrid.Rows) { var r = row.Tag as Record; if (r != null && r.Raw == record.Raw) { historyGrid.CurrentCell = row.Cells[0]; break; } }
             if (open) ShowRecordDetails(record);
         }
