@@ -104,10 +104,13 @@ namespace DailyMedsVitals.Tests
         [Fact]
         public void StartRecoversTheJournalShowsSevenTabsAndKeepsTheWindowBounds()
         {
-            using (var w = new Window(store => { store.SaveRecord(StoreTests.Vitals); store.Write("history.json", new string[0]); }))
+            var days = new[] { 1, 2, 3 }.Select(d => StoreTests.Vitals.Replace("2026-12-14", DateTime.Today.AddDays(-d).ToString("yyyy-MM-dd"))).ToArray();
+            using (var w = new Window(store => { store.SaveRecord(days[0]); store.Write("history.json", days.Skip(1)); store.Write("settings.json", new Dictionary<string, object> { { "historyMetric", "Pulse" }, { "historyRange", "7 days" }, { "historySelectedRaw", days[1] } }); }))
             {
                 Assert.Equal(new[] { "Enter Vitals", "Today", "Single Entry / PRN", "Medications", "History", "Contacts", "Settings" }.Select(t => t.Substring(0, 5)), w.Get<TabControl>("tabs").TabPages.Cast<TabPage>().Select(p => p.Text.Substring(0, 5)));
-                Assert.Equal(new[] { StoreTests.Vitals }, w.Store.History());
+                Assert.Equal(days.OrderBy(r => r), w.Store.History().OrderBy(r => r));
+                w.Get<TabControl>("tabs").SelectedTab = w.Get<TabPage>("historyTab"); Application.DoEvents();
+                Assert.Equal(days[1], ((ValmeTix.DailyMedsVitals.Record)w.Get<DataGridView>("historyGrid").CurrentRow.Tag).Raw);
                 w.Form.Close();
                 Assert.Equal(w.Form.Width.ToString(), Store.Text(w.Settings, "windowWidth"));
             }

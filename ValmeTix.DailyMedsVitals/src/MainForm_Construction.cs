@@ -488,6 +488,10 @@ namespace ValmeTix.DailyMedsVitals
             {
                 ApplyDarkTitleBar(this);
                 AdjustScheduledMedicationHeight();
+                // Mono's grid makes its first row current when it binds and when its handle is made. Reading
+                // Handle makes it now, so the saved History row, restored once the grid has a size, stays current.
+                if (historyGrid.Handle != IntPtr.Zero) historyGrid.CurrentCell = null;
+                RefreshHistory();
                 UpdateCloudStatus();
                 ScheduleAutomaticCloudSync();
                 StartAutomaticBackups();

@@ -42,8 +42,9 @@ internal sealed partial class MainForm:Form{
  historyGrid.Columns["ReadingDetails"].MinimumWidth=320;
  historyGrid.Columns["ReadingDetails"].AutoSizeMode=DataGridViewAutoSizeColumnMode.Fill;
  historyGrid.Columns["ReadingDetails"].FillWeight=100;
- // The selection is restored by Raw text; the first matching row wins when duplicates exist.
- if(!string.IsNullOrEmpty(selected))foreach(DataGridViewRow row in historyGrid.Rows){var r=row.Tag as Record;if(r!=null&&r.Raw==selected){historyGrid.CurrentCell=row.Cells[0];break;}}
+ // The selection is restored by Raw text; the first matching row wins when duplicates exist. It
+ // waits until the grid shows rows: Mono's grid cannot scroll a current row into an empty view.
+ if(!string.IsNullOrEmpty(selected)&&historyGrid.DisplayedRowCount(false)>0)foreach(DataGridViewRow row in historyGrid.Rows){var r=row.Tag as Record;if(r!=null&&r.Raw==selected){historyGrid.CurrentCell=row.Cells[0];break;}}
  // MarkSelected must follow DrawChart, because DrawChart clears the X-axis strip lines.
  DrawChart(chart,rows,keys);MarkSelected();}
  /// <summary>
